@@ -1,0 +1,16 @@
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+
+namespace Warband
+{
+    /// <summary>
+    /// Drawing styles for member outlines.
+    /// </summary>
+    public enum SilhouetteStyle
+    {
+        Fill,
+        Outline,
+        AlwaysOnTop
+    }
+}
