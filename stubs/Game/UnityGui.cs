@@ -1,0 +1,572 @@
+// Stand-in for Unity's IMGUI (UnityEngine: GUI, GUILayout, Event, GUIStyle, GUISkin, GUIContent):
+// controls run against Event.current like Unity's. In the Repaint event each control drawn is
+// recorded (kind, text, rect in screen pixels after GUI.matrix, enabled, colour): that record is
+// what the host calls the screen. Buttons fire on the MouseUp inside their rect while enabled,
+// text fields take typed keys while they have keyboard focus (a click gives it), GUILayout stacks
+// controls in rows of fixed height, and GUILayout.Window grows to fit what it holds.
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace UnityEngine;
+
+public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
+public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+
+public sealed class Event
+{
+    public static Event current { get; set; }
+    public EventType type;
+    public Vector2 delta;
+    public int button;
+    public KeyCode keyCode;
+    public char character;
+    public bool shift, control, alt;
+    // Screen pixels, y from the top; mousePosition is that point in the current GUI space.
+    internal Vector2 m_screenMouse;
+
+    public Vector2 mousePosition { get => GUI.ToLocal(m_screenMouse); set => m_screenMouse = GUI.ToScreen(value); }
+
+    public void Use()
+    {
+        if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used;
+    }
+}
+
+public sealed class RectOffset
+{
+    public int left, right, top, bottom;
+    public RectOffset() { }
+    public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+    public int horizontal => left + right;
+    public int vertical => top + bottom;
+    internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
+}
+
+public sealed class GUIStyleState
+{
+    public Texture2D background;
+    public Color textColor = Color.black;
+    internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
+}
+
+public sealed class GUIContent
+{
+    public string text = "";
+    public Texture image;
+    public string tooltip = "";
+    public GUIContent() { }
+    public GUIContent(string text) { this.text = text ?? ""; }
+    public GUIContent(Texture image) { this.image = image; }
+    public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
+    internal string Shown => text.Length > 0 || image == null ? text : image.name;
+}
+
+public sealed class GUIStyle
+{
+    // Every line of text takes one row of this height.
+    internal const float Row = 22f;
+    public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
+    public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
+    public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset();
+    public Font font;
+    public int fontSize;
+    public FontStyle fontStyle;
+    public TextAnchor alignment;
+    public bool wordWrap, richText = true;
+    public float fixedWidth, fixedHeight;
+    public string name = "";
+
+    public GUIStyle() { }
+
+    // A deep copy: states and offsets are the copy's own.
+    public GUIStyle(GUIStyle other)
+    {
+        GUIStyle c = (GUIStyle)other.MemberwiseClone();
+        foreach (System.Reflection.FieldInfo f in typeof(GUIStyle).GetFields())
+        {
+            object v = f.GetValue(c);
+            f.SetValue(this, v is GUIStyleState s ? s.Copy() : v is RectOffset o ? o.Copy() : v);
+        }
+    }
+
+    private float CharWidth => (fontSize > 0 ? fontSize : 13) * 0.55f;
+    internal static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "");
+
+    // Width from the longest line's length, height from the number of lines.
+    public Vector2 CalcSize(GUIContent content)
+    {
+        string[] lines = Plain(content.text).Split('\n');
+        int longest = 0;
+        foreach (string l in lines) longest = Math.Max(longest, l.Length);
+        float w = longest * CharWidth + padding.horizontal + (content.image != null ? Row : 0f);
+        return new Vector2((float)Math.Ceiling(w), lines.Length * Row);
+    }
+
+    public float CalcHeight(GUIContent content, float width)
+    {
+        int perLine = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
+        int rows = 0;
+        foreach (string l in Plain(content.text).Split('\n'))
+            rows += wordWrap ? Math.Max(1, (l.Length + perLine - 1) / perLine) : 1;
+        return rows * Row;
+    }
+}
+
+public sealed class GUISkin : ScriptableObject
+{
+    public Font font;
+    public GUIStyle box, button, label, textField, toggle, window, scrollView, verticalScrollbar, verticalScrollbarThumb;
+
+    internal override Object Copy()
+    {
+        GUISkin s = (GUISkin)base.Copy();
+        foreach (System.Reflection.FieldInfo f in typeof(GUISkin).GetFields())
+            if (f.GetValue(s) is GUIStyle style) f.SetValue(s, new GUIStyle(style));
+        return s;
+    }
+
+    // Unity's built-in look: grey boxes, light text.
+    internal static GUISkin BuiltIn()
+    {
+        Texture2D grey = Solid(new Color(0.25f, 0.25f, 0.25f, 0.9f), "builtin-grey");
+        Texture2D dark = Solid(new Color(0.1f, 0.1f, 0.1f, 0.9f), "builtin-dark");
+        Color text = new Color(0.9f, 0.9f, 0.9f, 1f);
+        GUIStyle Make(string n, Texture2D bg, RectOffset pad) =>
+            new GUIStyle { name = n, normal = new GUIStyleState { background = bg, textColor = text }, padding = pad, margin = new RectOffset(4, 4, 2, 2), border = new RectOffset(4, 4, 4, 4) };
+        GUISkin s = new GUISkin { name = "BuiltIn Skin" };
+        s.box = Make("box", grey, new RectOffset(4, 4, 4, 4));
+        s.button = Make("button", grey, new RectOffset(6, 6, 3, 3));
+        s.label = Make("label", null, new RectOffset(2, 2, 1, 1));
+        s.textField = Make("textfield", dark, new RectOffset(3, 3, 3, 3));
+        s.toggle = Make("toggle", null, new RectOffset(16, 0, 3, 3));
+        s.window = Make("window", grey, new RectOffset(8, 8, 20, 8));
+        s.scrollView = Make("scrollview", null, new RectOffset());
+        s.verticalScrollbar = Make("verticalscrollbar", dark, new RectOffset());
+        s.verticalScrollbarThumb = Make("verticalscrollbarthumb", grey, new RectOffset());
+        return s;
+    }
+
+    private static Texture2D Solid(Color c, string n)
+    {
+        Texture2D t = new Texture2D(1, 1) { name = n };
+        t.SetPixel(0, 0, c);
+        return t;
+    }
+}
+
+// One control as it was drawn in the last Repaint.
+internal sealed class Drawn
+{
+    public string Kind = "", Text = "";
+    public Rect Rect;
+    public bool Enabled;
+    public Color Color;
+}
+
+public static class GUI
+{
+    public delegate void WindowFunction(int id);
+
+    private static GUISkin s_builtIn, s_skin;
+    public static GUISkin skin { get { if (s_skin == null) s_skin = BuiltIn; return s_skin; } set { s_skin = value; } }
+    internal static GUISkin BuiltIn { get { if (s_builtIn == null) s_builtIn = GUISkin.BuiltIn(); return s_builtIn; } }
+    public static Color color = Color.white;
+    public static bool enabled = true;
+    public static Matrix4x4 matrix = Matrix4x4.identity;
+
+    // Window and scroll offsets (before the matrix) and the clip rect (screen pixels).
+    internal static Vector2 Offset;
+    internal static Rect Clip = new Rect(0f, 0f, Screen.width, Screen.height);
+    internal static readonly List<Drawn> Record = new List<Drawn>();
+    internal static List<Drawn> LastRepaint = new List<Drawn>();
+    private static int s_nextId, s_focus, s_dragWindow = -1;
+    private static bool s_focusTaken, s_dragAllowed;
+
+    private static EventType s_eventType;
+
+    // Before each GUI event.
+    internal static void BeginEvent(Event e)
+    {
+        s_eventType = e.type;
+        Record.Clear();
+        s_nextId = 0;
+        s_focusTaken = false;
+        GUILayout.ResetEvent();
+    }
+
+    // Before each OnGUI call, the global GUI state starts afresh.
+    internal static void BeginCall()
+    {
+        s_skin = null;
+        color = Color.white;
+        enabled = true;
+        matrix = Matrix4x4.identity;
+        Offset = Vector2.zero;
+        Clip = new Rect(0f, 0f, Screen.width, Screen.height);
+        GUILayout.ResetCall();
+    }
+
+    internal static void EndEvent(Event e)
+    {
+        // A click outside every text field takes keyboard focus away.
+        if (s_eventType == EventType.MouseDown && !s_focusTaken) s_focus = 0;
+        if (s_eventType == EventType.MouseUp) s_dragWindow = -1;
+        if (s_eventType == EventType.Repaint) LastRepaint = new List<Drawn>(Record);
+    }
+
+    internal static Vector2 ToScreen(Vector2 p) => matrix.MultiplyPoint3x4(p + Offset);
+    internal static Vector2 ToLocal(Vector2 s) => (Vector2)matrix.inverse.MultiplyPoint3x4(s) - Offset;
+
+    internal static Rect ToScreen(Rect r)
+    {
+        Vector2 a = ToScreen(r.min), b = ToScreen(r.max);
+        return new Rect(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Abs(b.x - a.x), Math.Abs(b.y - a.y));
+    }
+
+    internal static bool Over(Rect local)
+    {
+        Event e = Event.current;
+        return e != null && Clip.Contains(e.m_screenMouse) && ToScreen(local).Contains(e.m_screenMouse);
+    }
+
+    internal static int Draw(string kind, string text, Rect local)
+    {
+        Event e = Event.current;
+        if (e == null || e.type != EventType.Repaint) return -1;
+        Rect s = ToScreen(local);
+        if (!Clip.Overlaps(s)) return -1;
+        Record.Add(new Drawn { Kind = kind, Text = text ?? "", Rect = s, Enabled = enabled, Color = color });
+        return Record.Count - 1;
+    }
+
+    private static bool Clicked(Rect r)
+    {
+        Event e = Event.current;
+        if (e == null || !enabled || e.button != 0 || !Over(r)) return false;
+        if (e.type == EventType.MouseDown) { e.Use(); return false; }
+        if (e.type != EventType.MouseUp) return false;
+        e.Use();
+        return true;
+    }
+
+    public static void Label(Rect r, string text) { Draw("Label", text, r); }
+    public static void Label(Rect r, string text, GUIStyle style) { Draw("Label", text, r); }
+    public static void Label(Rect r, GUIContent content) { Draw("Label", content.Shown, r); }
+    public static void Label(Rect r, GUIContent content, GUIStyle style) { Draw("Label", content.Shown, r); }
+    public static void Box(Rect r, string text) { Draw("Box", text, r); }
+    public static void Box(Rect r, string text, GUIStyle style) { Draw("Box", text, r); }
+    public static void Box(Rect r, GUIContent content) { Draw("Box", content.Shown, r); }
+    public static void Box(Rect r, GUIContent content, GUIStyle style) { Draw("Box", content.Shown, r); }
+    public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
+    public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
+    public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
+
+    public static bool Button(Rect r, GUIContent content, GUIStyle style)
+    {
+        Draw("Button", content.Shown, r);
+        return Clicked(r);
+    }
+
+    internal static bool Toggle(Rect r, bool value, GUIContent content)
+    {
+        Draw(value ? "Toggle on" : "Toggle off", content.Shown, r);
+        return Clicked(r) ? !value : value;
+    }
+
+    public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);
+    public static string TextField(Rect r, string text, int maxLength) => TextField(r, text, maxLength, skin.textField);
+    public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
+
+    public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
+    {
+        text = text ?? "";
+        int id = ++s_nextId;
+        Event e = Event.current;
+        if (e != null && e.type == EventType.MouseDown && enabled && Over(r))
+        {
+            s_focus = id;
+            s_focusTaken = true;
+            e.Use();
+        }
+        else if (e != null && e.type == EventType.KeyDown && s_focus == id && enabled)
+        {
+            if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
+            else if (e.character >= ' ' && (maxLength < 0 || text.Length < maxLength)) { text += e.character; e.Use(); }
+        }
+        Draw(s_focus == id ? "TextField focused" : "TextField", text, r);
+        return text;
+    }
+
+    public static void DrawTexture(Rect r, Texture image) { Draw("Texture", image != null ? image.name : "", r); }
+    public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { Draw("Texture", image != null ? image.name : "", r); }
+    public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { Draw("Texture", image != null ? image.name : "", r); }
+
+    public static Rect Window(int id, Rect r, WindowFunction func, string text) => Window(id, r, func, new GUIContent(text), skin.window);
+    public static Rect Window(int id, Rect r, WindowFunction func, string text, GUIStyle style) => Window(id, r, func, new GUIContent(text), style);
+    public static Rect Window(int id, Rect r, WindowFunction func, GUIContent content) => Window(id, r, func, content, skin.window);
+    public static Rect Window(int id, Rect r, WindowFunction func, GUIContent content, GUIStyle style) => DoWindow(id, r, func, content.Shown, style ?? skin.window, false);
+
+    // The whole window drags with the mouse, for a press that no control inside took.
+    public static void DragWindow() { s_dragAllowed = true; }
+
+    internal static Rect DoWindow(int id, Rect r, WindowFunction func, string title, GUIStyle style, bool layout)
+    {
+        int index = Draw("Window", title, r);
+        Vector2 offset = Offset;
+        bool outerDrag = s_dragAllowed;
+        s_dragAllowed = false;
+        Offset += r.position;
+        if (layout) GUILayout.BeginWindow(style.padding, r.width - style.padding.horizontal);
+        try { func(id); }
+        finally
+        {
+            if (layout)
+            {
+                Vector2 content = GUILayout.EndWindow();
+                r.width = Math.Max(r.width, content.x + style.padding.horizontal);
+                r.height = Math.Max(r.height, content.y + style.padding.vertical);
+            }
+            Offset = offset;
+        }
+        if (index >= 0) Record[index].Rect = ToScreen(r);
+        Event e = Event.current;
+        if (s_dragAllowed && e != null)
+        {
+            if (e.type == EventType.MouseDown && Over(r)) { s_dragWindow = id; e.Use(); }
+            else if (e.type == EventType.MouseDrag && s_dragWindow == id) { r.position += e.delta; e.Use(); }
+        }
+        s_dragAllowed = outerDrag;
+        return r;
+    }
+}
+
+public sealed class GUILayoutOption
+{
+    internal readonly bool IsWidth;
+    internal readonly float Value;
+    internal GUILayoutOption(bool isWidth, float value) { IsWidth = isWidth; Value = value; }
+}
+
+public static class GUILayout
+{
+    private const float Spacing = 4f;
+
+    private sealed class Group
+    {
+        public bool Horizontal;
+        public float X, Y, Width, Height;   // Width/Height 0: not fixed
+        public float Cursor, ContentW, ContentH, Flexed;
+        public bool Any;
+        public int Seq, Flex;
+        public bool Scroll;
+        public GUIStyle Style;
+        public float FixedW, FixedH;
+    }
+
+    private static readonly List<Group> Groups = new List<Group>();
+    private static readonly List<Rect> Clips = new List<Rect>();
+    private static int s_seq;
+    // What each group measured the last time round: natural length and number of flexible spaces.
+    private static readonly Dictionary<int, Vector2> Last = new Dictionary<int, Vector2>();
+
+    internal static void ResetEvent() { s_seq = 0; }
+
+    internal static void ResetCall()
+    {
+        Groups.Clear();
+        Clips.Clear();
+        Groups.Add(new Group { Width = Screen.width, Seq = s_seq++ });
+    }
+
+    private static Group Top => Groups[Groups.Count - 1];
+
+    private static float Opt(GUILayoutOption[] options, bool width, float fallback)
+    {
+        if (options != null)
+            foreach (GUILayoutOption o in options)
+                if (o.IsWidth == width) return o.Value;
+        return fallback;
+    }
+
+    // The next slot of the current group.
+    private static Rect Next(float w, float h)
+    {
+        Group g = Top;
+        float gap = g.Any ? Spacing : 0f;
+        g.Any = true;
+        Rect r;
+        if (g.Horizontal)
+        {
+            r = new Rect(g.X + g.Cursor + gap, g.Y, w, h);
+            g.Cursor += gap + w;
+            g.ContentW = g.Cursor;
+            g.ContentH = Math.Max(g.ContentH, h);
+        }
+        else
+        {
+            r = new Rect(g.X, g.Y + g.Cursor + gap, w, h);
+            g.Cursor += gap + h;
+            g.ContentH = g.Cursor;
+            g.ContentW = Math.Max(g.ContentW, w);
+        }
+        return r;
+    }
+
+    private static Rect Place(GUIContent content, GUIStyle style, GUILayoutOption[] options, float minWidth)
+    {
+        Vector2 size = style.CalcSize(content);
+        float w = Opt(options, true, style.fixedWidth > 0f ? style.fixedWidth : Math.Max(minWidth, size.x));
+        float h = Opt(options, false, style.fixedHeight > 0f ? style.fixedHeight : size.y);
+        return Next(w, h);
+    }
+
+    public static GUILayoutOption Width(float w) => new GUILayoutOption(true, w);
+    public static GUILayoutOption Height(float h) => new GUILayoutOption(false, h);
+
+    public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
+    public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
+    public static void Label(Texture image, params GUILayoutOption[] options) => Label(new GUIContent(image), GUI.skin.label, options);
+    public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
+    public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GUI.Label(Place(content, style, options, 0f), content, style); }
+
+    public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
+    public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
+    public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
+    public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Place(content, style, options, 0f), content, style);
+
+    public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
+    public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) =>
+        GUI.Toggle(Place(new GUIContent(text), style, options, 0f), value, new GUIContent(text));
+
+    // An empty field is still wide enough to click.
+    public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
+    public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
+    public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
+    private static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
+        GUI.TextField(Place(new GUIContent(text), style, options, 120f), text, maxLength, style);
+
+    public static void Space(float pixels)
+    {
+        Group g = Top;
+        g.Cursor += pixels;
+        if (g.Horizontal) g.ContentW = g.Cursor; else g.ContentH = g.Cursor;
+    }
+
+    // Takes a share of what the group had left over the last time it was laid out.
+    public static void FlexibleSpace()
+    {
+        Group g = Top;
+        g.Flex++;
+        float length = g.Horizontal ? g.Width : g.Height;
+        Vector2 last;
+        if (length <= 0f || !Last.TryGetValue(g.Seq, out last) || last.y < 1f) return;
+        float fill = Math.Max(0f, (length - last.x) / last.y);
+        g.Flexed += fill;
+        Space(fill);
+    }
+
+    public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(true, null, options);
+    public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Begin(true, style, options);
+    public static void EndHorizontal() => End();
+    public static void BeginVertical(params GUILayoutOption[] options) => Begin(false, null, options);
+    public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Begin(false, style, options);
+    public static void EndVertical() => End();
+
+    private static void Begin(bool horizontal, GUIStyle style, GUILayoutOption[] options)
+    {
+        Group parent = Top;
+        RectOffset pad = style != null ? style.padding : new RectOffset();
+        float w = Opt(options, true, 0f), h = Opt(options, false, 0f);
+        // A group stretches across a vertical parent of known width.
+        float width = w > 0f ? w : parent.Horizontal ? 0f : parent.Width;
+        float gap = parent.Any ? Spacing : 0f;
+        float x = parent.Horizontal ? parent.X + parent.Cursor + gap : parent.X;
+        float y = parent.Horizontal ? parent.Y : parent.Y + parent.Cursor + gap;
+        Groups.Add(new Group
+        {
+            Horizontal = horizontal, X = x + pad.left, Y = y + pad.top,
+            Width = width > 0f ? width - pad.horizontal : 0f, Height = h > 0f ? h - pad.vertical : 0f,
+            Seq = s_seq++, Style = style, FixedW = w, FixedH = h
+        });
+    }
+
+    private static void End()
+    {
+        if (Groups.Count < 2) throw new InvalidOperationException("GUILayout: End without Begin");
+        Group g = Top;
+        Groups.RemoveAt(Groups.Count - 1);
+        Last[g.Seq] = new Vector2((g.Horizontal ? g.ContentW : g.ContentH) - g.Flexed, g.Flex);
+        RectOffset pad = g.Style != null ? g.Style.padding : new RectOffset();
+        float w = g.FixedW > 0f ? g.FixedW : (g.Flex > 0 && g.Width > 0f ? g.Width : g.ContentW) + pad.horizontal;
+        float h = g.FixedH > 0f ? g.FixedH : g.ContentH + pad.vertical;
+        Rect r = Next(w, h);
+        if (g.Style != null) GUI.Draw("Box", "", r);
+    }
+
+    public static Vector2 BeginScrollView(Vector2 position, params GUILayoutOption[] options) => BeginScrollView(position, GUI.skin.scrollView, options);
+
+    public static Vector2 BeginScrollView(Vector2 position, GUIStyle style, params GUILayoutOption[] options)
+    {
+        Group parent = Top;
+        float w = Opt(options, true, !parent.Horizontal && parent.Width > 0f ? parent.Width : 200f);
+        float h = Opt(options, false, 200f);
+        Rect view = Next(w, h);
+        int seq = s_seq++;
+        Vector2 last;
+        float content = Last.TryGetValue(seq, out last) ? last.x : 0f;
+        Event e = Event.current;
+        if (e != null && e.type == EventType.ScrollWheel && GUI.Over(view))
+        {
+            position.y += e.delta.y * 10f;
+            e.Use();
+        }
+        position = new Vector2(0f, Mathf.Clamp(position.y, 0f, Math.Max(0f, content - h)));
+        GUI.Draw("ScrollView", "", view);
+        Rect s = GUI.ToScreen(view);
+        Clips.Add(GUI.Clip);
+        float x0 = Math.Max(GUI.Clip.xMin, s.xMin), y0 = Math.Max(GUI.Clip.yMin, s.yMin);
+        GUI.Clip = new Rect(x0, y0, Math.Max(0f, Math.Min(GUI.Clip.xMax, s.xMax) - x0), Math.Max(0f, Math.Min(GUI.Clip.yMax, s.yMax) - y0));
+        Groups.Add(new Group { X = view.x, Y = view.y - position.y, Width = w - 12f, Seq = seq, Scroll = true });
+        return position;
+    }
+
+    public static void EndScrollView()
+    {
+        Group g = Top;
+        if (!g.Scroll) throw new InvalidOperationException("GUILayout: EndScrollView without BeginScrollView");
+        Groups.RemoveAt(Groups.Count - 1);
+        Last[g.Seq] = new Vector2(g.ContentH, 0f);
+        GUI.Clip = Clips[Clips.Count - 1];
+        Clips.RemoveAt(Clips.Count - 1);
+    }
+
+    public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, params GUILayoutOption[] options) =>
+        Window(id, r, func, new GUIContent(text), GUI.skin.window, options);
+    public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) =>
+        Window(id, r, func, new GUIContent(text), style, options);
+
+    public static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
+    {
+        r.width = Opt(options, true, r.width);
+        r.height = Opt(options, false, r.height);
+        return GUI.DoWindow(id, r, func, content.Shown, style ?? GUI.skin.window, true);
+    }
+
+    // A window's contents: a vertical group inside its padding, in window coordinates.
+    internal static void BeginWindow(RectOffset padding, float width)
+    {
+        Groups.Add(new Group { X = padding.left, Y = padding.top, Width = Math.Max(0f, width), Seq = s_seq++, Scroll = true });
+    }
+
+    internal static Vector2 EndWindow()
+    {
+        // Groups left open by the window function are closed here.
+        while (Groups.Count > 1 && !Top.Scroll) End();
+        Group g = Top;
+        Groups.RemoveAt(Groups.Count - 1);
+        return new Vector2(g.ContentW, g.ContentH);
+    }
+}
