@@ -18,12 +18,12 @@ public struct ZDOID
 }
 
 // "Steam_76561198000000001" is the platform "Steam" and the user "76561198000000001".
-public struct PlatformUserID
+public struct PlatformId
 {
     public string m_platform;
     public string m_userID;
 
-    public PlatformUserID(string platformAndUser)
+    public PlatformId(string platformAndUser)
     {
         int cut = platformAndUser.IndexOf('_');
         m_platform = cut > 0 ? platformAndUser.Substring(0, cut) : "";
@@ -33,10 +33,9 @@ public struct PlatformUserID
     public override string ToString() => m_platform.Length > 0 ? m_platform + "_" + m_userID : m_userID;
 }
 
-public struct CrossNetworkUserInfo
+public struct UserInfo
 {
-    public PlatformUserID m_id;
-    public string m_displayName;
+    public PlatformId m_id;
 }
 
 public class ZNet : MonoBehaviour
@@ -45,7 +44,7 @@ public class ZNet : MonoBehaviour
     {
         public string m_name;
         public ZDOID m_characterID;
-        public CrossNetworkUserInfo m_userInfo;
+        public UserInfo m_userInfo;
         public Vector3 m_position;
     }
 
@@ -63,7 +62,7 @@ public class ZNet : MonoBehaviour
             {
                 m_name = p.Name,
                 m_characterID = new ZDOID(p.Peer, 1),
-                m_userInfo = new CrossNetworkUserInfo { m_id = new PlatformUserID(p.PlatformId), m_displayName = p.Name },
+                m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) },
                 m_position = new Vector3(p.X, p.Y, p.Z)
             });
         return list;

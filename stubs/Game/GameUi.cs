@@ -13,14 +13,14 @@ public class Terminal : MonoBehaviour
     public TMP_InputField m_input;
     public TMP_Text m_output;
     public List<string> m_chatBuffer = new List<string>();
-    public int m_maxBufferLength = 40;
-    public int m_maxVisibleBufferLength = 15;
+    public int m_maxLines = 40;
+    public int m_visibleLines = 15;
 
     // Appends a line; the output is rebuilt from the buffer.
     public void AddString(string text)
     {
         m_chatBuffer.Add(text);
-        while (m_chatBuffer.Count > m_maxBufferLength) m_chatBuffer.RemoveAt(0);
+        while (m_chatBuffer.Count > m_maxLines) m_chatBuffer.RemoveAt(0);
         if (this is Chat) Runtime.Out.Line("chat: " + text);
         UpdateChat();
     }
@@ -28,7 +28,7 @@ public class Terminal : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateChat()
     {
-        int from = Mathf.Max(0, m_chatBuffer.Count - m_maxVisibleBufferLength);
+        int from = Mathf.Max(0, m_chatBuffer.Count - m_visibleLines);
         m_output.text = string.Join("\n", m_chatBuffer.GetRange(from, m_chatBuffer.Count - from));
     }
 }
@@ -36,10 +36,10 @@ public class Terminal : MonoBehaviour
 public class Chat : Terminal
 {
     public static Chat instance;
-    internal const string Rpc = "ChatMessage";
+    internal const string Rpc = "ChatLine";
     public RectTransform m_chatWindow;
-    public float m_hideDelay = 10f;
-    // Seconds since the window was last woken; it hides after m_hideDelay.
+    public float m_hideAfter = 10f;
+    // Seconds since the window was last woken; it hides after m_hideAfter.
     public float m_hideTimer = 9999f;
     private bool m_focused;
 
@@ -55,16 +55,16 @@ public class Chat : Terminal
         pkg.Write(Game.instance.GetPlayerProfile().GetName());
         pkg.Write(text);
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, Rpc, pkg);
-        OnNewChatMessage(Game.instance.GetPlayerProfile().GetName(), text);
+        ShowLine(Game.instance.GetPlayerProfile().GetName(), text);
     }
 
-    internal void RPC_ChatMessage(long sender, ZPackage pkg)
+    internal void Receive(long sender, ZPackage pkg)
     {
         string name = pkg.ReadString();
-        OnNewChatMessage(name, pkg.ReadString());
+        ShowLine(name, pkg.ReadString());
     }
 
-    private void OnNewChatMessage(string name, string text)
+    private void ShowLine(string name, string text)
     {
         AddString(name + ": " + text);
         m_hideTimer = 0f;
@@ -81,7 +81,7 @@ public class Chat : Terminal
     internal void Tick(float dt)
     {
         if (!m_focused) m_hideTimer += dt;
-        bool show = m_focused || m_hideTimer < m_hideDelay;
+        bool show = m_focused || m_hideTimer < m_hideAfter;
         if (m_chatWindow.gameObject.activeSelf != show) m_chatWindow.gameObject.SetActive(show);
     }
 }
@@ -117,18 +117,18 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
 
     public static MessageHud instance;
-    public TMP_Text m_messageText;
-    public TMP_Text m_messageCenterText;
+    public TMP_Text m_topLeftText;
+    public TMP_Text m_centerText;
     private readonly List<KeyValuePair<string, float>> m_topLeft = new List<KeyValuePair<string, float>>();
     private float m_centerUntil;
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void Show(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
         if (amount > 0) text += " x" + amount;
         Runtime.Out.Line("message: " + text.Replace("\n", " | "));
         if (type == MessageType.Center)
         {
-            m_messageCenterText.text = text;
+            m_centerText.text = text;
             m_centerUntil = Time.time + 4f;
         }
         else
@@ -144,29 +144,29 @@ public class MessageHud : MonoBehaviour
         m_topLeft.RemoveAll(kv => kv.Value <= Time.time);
         List<string> lines = new List<string>();
         foreach (KeyValuePair<string, float> kv in m_topLeft) lines.Add(kv.Key);
-        m_messageText.text = string.Join("\n", lines);
-        if (Time.time >= m_centerUntil) m_messageCenterText.text = "";
+        m_topLeftText.text = string.Join("\n", lines);
+        if (Time.time >= m_centerUntil) m_centerText.text = "";
     }
 }
 
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance;
-    public GameObject m_inventoryRoot;
+    public GameObject m_openRoot;
     public RectTransform m_player;
     public InventoryGrid m_playerGrid;
     public Button m_takeAllButton;
 
-    public static bool IsVisible() => instance != null && instance.m_inventoryRoot.activeSelf;
+    public static bool IsVisible() => instance != null && instance.m_openRoot.activeSelf;
 
-    internal void Show(bool on) { m_inventoryRoot.SetActive(on); }
+    internal void Show(bool on) { m_openRoot.SetActive(on); }
 }
 
 public class InventoryGrid : MonoBehaviour
 {
     public RectTransform m_gridRoot;
-    public float m_elementSpace = 74f;
-    public float m_elementSize = 70f;
+    public float m_spacing = 74f;
+    public float m_slotSize = 70f;
     internal Inventory m_inventory;
 
     private Vector3 TopLeft()
@@ -183,24 +183,24 @@ public class InventoryGrid : MonoBehaviour
         Vector3 tl = TopLeft();
         float dx = cursorPosition.x - tl.x, dy = tl.y - cursorPosition.y;
         if (dx < 0f || dy < 0f) return null;
-        int x = (int)(dx / m_elementSpace), y = (int)(dy / m_elementSpace);
+        int x = (int)(dx / m_spacing), y = (int)(dy / m_spacing);
         if (x >= m_inventory.m_width || y >= m_inventory.m_height) return null;
-        if (dx - x * m_elementSpace > m_elementSize || dy - y * m_elementSpace > m_elementSize) return null;
-        return m_inventory.GetItemAt(x, y);
+        if (dx - x * m_spacing > m_slotSize || dy - y * m_spacing > m_slotSize) return null;
+        return m_inventory.At(x, y);
     }
 
     // The middle of a slot, in screen pixels with y from the bottom.
     internal Vector2 SlotCenter(Vector2i slot)
     {
         Vector3 tl = TopLeft();
-        return new Vector2(tl.x + slot.x * m_elementSpace + m_elementSize / 2f, tl.y - slot.y * m_elementSpace - m_elementSize / 2f);
+        return new Vector2(tl.x + slot.x * m_spacing + m_slotSize / 2f, tl.y - slot.y * m_spacing - m_slotSize / 2f);
     }
 }
 
 public class Minimap : MonoBehaviour
 {
     public enum MapMode { None, Small, Large }
-    public enum PinType { Icon0, Death, Ping, Player }
+    public enum PinType { Pin, Ping, Player }
 
     public class PinData
     {
@@ -294,7 +294,7 @@ public class Minimap : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMapDblClick()
     {
-        m_namePin = new PinData { m_type = PinType.Icon0, m_pos = ScreenToWorld(Input.mousePosition) };
+        m_namePin = new PinData { m_type = PinType.Pin, m_pos = ScreenToWorld(Input.mousePosition) };
         m_pins.Add(m_namePin);
     }
 

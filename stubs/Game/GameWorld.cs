@@ -28,8 +28,8 @@ public class PlayerProfile
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    internal PlayerProfile m_playerProfile = new PlayerProfile();
-    public PlayerProfile GetPlayerProfile() => m_playerProfile;
+    internal PlayerProfile m_profile = new PlayerProfile();
+    public PlayerProfile GetPlayerProfile() => m_profile;
 }
 
 public class Character : MonoBehaviour
@@ -46,7 +46,7 @@ public class Character : MonoBehaviour
     public bool IsDead() => m_health <= 0f;
     public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this));
 
-    public void Damage(float amount) { m_health = Mathf.Clamp(m_health - amount, 0f, m_maxHealth); }
+    internal void Hurt(float amount) { m_health = Mathf.Clamp(m_health - amount, 0f, m_maxHealth); }
 }
 
 public class Humanoid : Character
@@ -59,16 +59,16 @@ public class Humanoid : Character
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
 
     // Shields go in the left hand, everything else that can be held in the right.
-    public bool EquipItem(ItemDrop.ItemData item)
+    public bool Equip(ItemDrop.ItemData item)
     {
-        if (item == null || !m_inventory.ContainsItem(item) || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material) return false;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { UnequipItem(m_leftItem); m_leftItem = item; }
-        else { UnequipItem(m_rightItem); m_rightItem = item; }
+        if (item == null || !m_inventory.ContainsItem(item) || item.m_shared.m_kind == ItemDrop.ItemData.Kind.Material) return false;
+        if (item.m_shared.m_kind == ItemDrop.ItemData.Kind.Shield) { Unequip(m_leftItem); m_leftItem = item; }
+        else { Unequip(m_rightItem); m_rightItem = item; }
         item.m_equipped = true;
         return true;
     }
 
-    public void UnequipItem(ItemDrop.ItemData item)
+    public void Unequip(ItemDrop.ItemData item)
     {
         if (item == null) return;
         if (item == m_rightItem) m_rightItem = null;
@@ -82,7 +82,7 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     internal static readonly List<Player> s_players = new List<Player>();
     public float m_stamina = 100f, m_maxStamina = 100f, m_eitr, m_maxEitr;
-    internal Character m_hoveringCreature;
+    internal Character m_hovering;
 
     public static List<Player> GetAllPlayers()
     {
@@ -95,24 +95,24 @@ public class Player : Humanoid
     public float GetMaxStamina() => m_maxStamina;
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
-    public Character GetHoverCreature() => m_hoveringCreature;
+    public Character GetHoverCharacter() => m_hovering;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.Show(type, msg, amount, icon);
     }
 
     // The character under the crosshair: the nearest one within 4 degrees of the camera's aim.
     internal void UpdateHover(Transform cam)
     {
-        m_hoveringCreature = null;
+        m_hovering = null;
         float best = 50f;
         foreach (Player p in GetAllPlayers())
         {
             if (p == this) continue;
             Vector3 to = p.transform.position + Vector3.up - cam.position;
             float d = Vector3.Distance(transform.position, p.transform.position);
-            if (Vector3.Angle(cam.forward, to) < 4f && d < best) { best = d; m_hoveringCreature = p; }
+            if (Vector3.Angle(cam.forward, to) < 4f && d < best) { best = d; m_hovering = p; }
         }
     }
 
@@ -143,13 +143,13 @@ public class Inventory
 
     public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
 
-    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public List<ItemDrop.ItemData> Items() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
-    public ItemDrop.ItemData GetItemAt(int x, int y)
+    public ItemDrop.ItemData At(int x, int y)
     {
         foreach (ItemDrop.ItemData it in m_inventory)
-            if (it.m_gridPos.x == x && it.m_gridPos.y == y) return it;
+            if (it.m_slot.x == x && it.m_slot.y == y) return it;
         return null;
     }
 
@@ -161,16 +161,16 @@ public class Inventory
     }
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
-        a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_shared.m_maxStackSize > 1;
+        a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_shared.m_maxStack > 1;
 
     private int EmptySlots() => m_width * m_height - m_inventory.Count;
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack < 0) stack = item.m_stack;
-        int room = EmptySlots() * item.m_shared.m_maxStackSize;
+        int room = EmptySlots() * item.m_shared.m_maxStack;
         foreach (ItemDrop.ItemData it in m_inventory)
-            if (Stacks(it, item)) room += it.m_shared.m_maxStackSize - it.m_stack;
+            if (Stacks(it, item)) room += it.m_shared.m_maxStack - it.m_stack;
         return room >= stack;
     }
 
@@ -182,7 +182,7 @@ public class Inventory
         foreach (ItemDrop.ItemData it in m_inventory)
         {
             if (left == 0 || !Stacks(it, item)) continue;
-            int n = Mathf.Min(left, it.m_shared.m_maxStackSize - it.m_stack);
+            int n = Mathf.Min(left, it.m_shared.m_maxStack - it.m_stack);
             it.m_stack += n;
             left -= n;
         }
@@ -191,9 +191,9 @@ public class Inventory
         {
             ItemDrop.ItemData put = next ?? item.Clone();
             next = null;
-            put.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize);
+            put.m_stack = Mathf.Min(left, item.m_shared.m_maxStack);
             left -= put.m_stack;
-            put.m_gridPos = FreeSlot();
+            put.m_slot = FreeSlot();
             m_inventory.Add(put);
         }
         return true;
@@ -203,7 +203,7 @@ public class Inventory
     {
         for (int y = 0; y < m_height; y++)
             for (int x = 0; x < m_width; x++)
-                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+                if (At(x, y) == null) return new Vector2i(x, y);
         return new Vector2i(-1, -1);
     }
 }
@@ -215,14 +215,14 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, OneHandedWeapon, Shield }
+        public enum Kind { None, Material, Weapon, Shield }
 
         public class SharedData
         {
             public string m_name = "";
-            public int m_maxStackSize = 1;
-            public ItemType m_itemType = ItemType.Material;
-            public Sprite[] m_icons = new Sprite[0];
+            public int m_maxStack = 1;
+            public Kind m_kind = Kind.Material;
+            public Sprite m_icon;
         }
 
         public SharedData m_shared = new SharedData();
@@ -237,7 +237,7 @@ public class ItemDrop : MonoBehaviour
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public bool m_equipped;
         public bool m_pickedUp;
-        public Vector2i m_gridPos;
+        public Vector2i m_slot;
 
         // The shared data stays shared, as between items of one prefab.
         public ItemData Clone()
@@ -246,8 +246,6 @@ public class ItemDrop : MonoBehaviour
             c.m_customData = new Dictionary<string, string>(m_customData);
             return c;
         }
-
-        public Sprite GetIcon() => m_shared.m_icons.Length == 0 ? null : m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
     }
 
     // The item lies in the world.
@@ -298,9 +296,9 @@ public class SEMan
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     // A fresh copy of the ObjectDB effect; adding one that is running restarts it.
-    public StatusEffect AddStatusEffect(int nameHash, float ttl)
+    public StatusEffect Add(int nameHash, float ttl)
     {
-        StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
+        StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.FindEffect(nameHash) : null;
         if (prefab == null) return null;
         m_statusEffects.RemoveAll(s => s.NameHash() == nameHash);
         StatusEffect se = Object.Instantiate(prefab);
@@ -321,7 +319,7 @@ public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
-    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+    public List<StatusEffect> m_effects = new List<StatusEffect>();
 
     public GameObject GetItemPrefab(string name)
     {
@@ -330,9 +328,9 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public StatusEffect GetStatusEffect(int nameHash)
+    public StatusEffect FindEffect(int nameHash)
     {
-        foreach (StatusEffect s in m_StatusEffects)
+        foreach (StatusEffect s in m_effects)
             if (s.NameHash() == nameHash) return s;
         return null;
     }

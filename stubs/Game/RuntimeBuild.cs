@@ -88,16 +88,16 @@ internal static class Build
     // Everything the game has once the player stands in the world.
     internal static Player World(ServerPlayer me, string[] items, string[] effects, Vector3 spawn)
     {
-        GameObject main = new GameObject("_GameMain");
+        GameObject main = new GameObject("Game");
         Game.instance = main.AddComponent<Game>();
-        Game.instance.m_playerProfile.m_playerName = me.Name;
+        Game.instance.m_profile.m_playerName = me.Name;
         ZNet.instance = main.AddComponent<ZNet>();
         ZNet.instance.m_peer = me.Peer;
         ZRoutedRpc.instance = new ZRoutedRpc(me.Peer);
         Localization.instance = new Localization();
         ObjectDB.instance = main.AddComponent<ObjectDB>();
         Prefabs(items, effects);
-        foreach (string f in new[] { "AveriaSerifLibre-Bold", "AveriaSerifLibre-Regular", "Norse", "Norsebold" }) new Font(f);
+        foreach (string f in new[] { "AveriaSerifLibre-Bold", "AveriaSerifLibre-Regular", "LiberationSans" }) new Font(f);
 
         GameObject cam = new GameObject("Main Camera");
         Camera.main = cam.AddComponent<Camera>();
@@ -105,8 +105,8 @@ internal static class Build
         EventSystem.current = new GameObject("EventSystem").AddComponent<EventSystem>();
 
         Transform gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas)).transform;
-        Hud.instance = Fill(gui, "hud", 0f).gameObject.AddComponent<Hud>();
-        Image(Rect(Hud.instance.transform, "healthpanel", Vector2.zero, Vector2.zero, 40f, 40f, 208f, 24f), null, new Color(0.6f, 0.1f, 0.1f, 0.8f), false);
+        Hud.instance = Fill(gui, "Hud", 0f).gameObject.AddComponent<Hud>();
+        Image(Rect(Hud.instance.transform, "Health", Vector2.zero, Vector2.zero, 40f, 40f, 208f, 24f), null, new Color(0.6f, 0.1f, 0.1f, 0.8f), false);
         AddMap(gui);
         AddBag(gui);
         AddChat(gui);
@@ -131,9 +131,9 @@ internal static class Build
             go.transform.SetParent(store.transform, false);
             ItemDrop.ItemData.SharedData s = go.AddComponent<ItemDrop>().m_itemData.m_shared;
             s.m_name = f[1];
-            s.m_maxStackSize = int.Parse(f[3]);
-            s.m_itemType = (ItemDrop.ItemData.ItemType)Enum.Parse(typeof(ItemDrop.ItemData.ItemType), f[4]);
-            s.m_icons = new[] { Icon(f[0]) };
+            s.m_maxStack = int.Parse(f[3]);
+            s.m_kind = (ItemDrop.ItemData.Kind)Enum.Parse(typeof(ItemDrop.ItemData.Kind), f[4]);
+            s.m_icon = Icon(f[0]);
             go.GetComponent<ItemDrop>().m_itemData.m_dropPrefab = go;
             ObjectDB.instance.m_items.Add(go);
             Localization.instance.m_words[f[1].TrimStart('$')] = f[2];
@@ -141,25 +141,25 @@ internal static class Build
         foreach (string row in effects)
         {
             string[] f = row.Split('\t');
-            ObjectDB.instance.m_StatusEffects.Add(new StatusEffect { name = f[0], m_name = f[1], m_icon = Icon(f[0]) });
+            ObjectDB.instance.m_effects.Add(new StatusEffect { name = f[0], m_name = f[1], m_icon = Icon(f[0]) });
             Localization.instance.m_words[f[1].TrimStart('$')] = f[2];
         }
     }
 
     private static void AddMap(Transform gui)
     {
-        Minimap map = Fill(gui, "Minimap", 0f).gameObject.AddComponent<Minimap>();
-        RectTransform small = Rect(map.transform, "small", Vector2.one, Vector2.one, -20f, -20f, 220f, 220f);
+        Minimap map = Fill(gui, "Map", 0f).gameObject.AddComponent<Minimap>();
+        RectTransform small = Rect(map.transform, "SmallMap", Vector2.one, Vector2.one, -20f, -20f, 220f, 220f);
         map.m_smallRoot = small.gameObject;
         map.m_mapImageSmall = small.gameObject.AddComponent<RawImage>();
-        RectTransform large = Fill(map.transform, "large", 0f);
+        RectTransform large = Fill(map.transform, "LargeMap", 0f);
         map.m_largeRoot = large.gameObject;
-        map.m_mapImageLarge = Fill(large, "map", 0f).gameObject.AddComponent<RawImage>();
-        RectTransform hint = Rect(large, "SharedPanel", Vector2.one, Vector2.one, -30f, -30f, 200f, 40f);
+        map.m_mapImageLarge = Fill(large, "MapImage", 0f).gameObject.AddComponent<RawImage>();
+        RectTransform hint = Rect(large, "SharedMapHint", Vector2.one, Vector2.one, -30f, -30f, 200f, 40f);
         Image(hint, null, new Color(0f, 0f, 0f, 0.6f), true);
         Text(Fill(hint, "Text", 4f), "Share map position", 16f);
         map.m_sharedMapHint = hint.gameObject;
-        map.m_icons = new[] { Icon("mapicon_icon0"), Icon("mapicon_death"), Icon("mapicon_ping"), Icon("mapicon_player") };
+        map.m_icons = new[] { Icon("pin"), Icon("ping"), Icon("player") };
         map.SetMapMode(Minimap.MapMode.Small);
         Minimap.instance = map;
     }
@@ -169,17 +169,17 @@ internal static class Build
     private static void AddBag(Transform gui)
     {
         Texture2D atlas = new Texture2D(128, 128) { name = "UIAtlas" };
-        InventoryGui inv = Fill(gui, "Inventory_screen", 0f).gameObject.AddComponent<InventoryGui>();
-        RectTransform root = Fill(inv.transform, "root", 0f);
-        inv.m_inventoryRoot = root.gameObject;
-        inv.m_player = Rect(root, "Player", TopLeft, TopLeft, 200f, -180f, 618f, 362f);
-        Image(inv.m_player, Region(atlas, "panel_bkg", 0, 64, 64, 64, 12, new Color(0.16f, 0.12f, 0.09f, 0.95f)), Color.white, true);
-        Image(Fill(inv.m_player, "Bkg_frame", -4f), Region(atlas, "panel_frame", 64, 64, 64, 64, 8, new Color(0.45f, 0.33f, 0.2f)), Color.white, false);
-        Image(Fill(inv.m_player, "Bkg_shade", 0f), Region(atlas, "panel_shade", 0, 0, 64, 64, 4, new Color(0f, 0f, 0f, 0.3f)), Color.white, false);
-        RectTransform grid = Rect(inv.m_player, "PlayerGrid", TopLeft, TopLeft, 13f, -53f, 8 * 74f - 4f, 4 * 74f - 4f);
+        InventoryGui inv = Fill(gui, "Bag", 0f).gameObject.AddComponent<InventoryGui>();
+        RectTransform root = Fill(inv.transform, "Open", 0f);
+        inv.m_openRoot = root.gameObject;
+        inv.m_player = Rect(root, "PlayerPanel", TopLeft, TopLeft, 200f, -180f, 618f, 362f);
+        Image(inv.m_player, Region(atlas, "panel", 0, 64, 64, 64, 12, new Color(0.16f, 0.12f, 0.09f, 0.95f)), Color.white, true);
+        Image(Fill(inv.m_player, "Frame", -4f), Region(atlas, "frame", 64, 64, 64, 64, 8, new Color(0.45f, 0.33f, 0.2f)), Color.white, false);
+        Image(Fill(inv.m_player, "Shade", 0f), Region(atlas, "shade", 0, 0, 64, 64, 4, new Color(0f, 0f, 0f, 0.3f)), Color.white, false);
+        RectTransform grid = Rect(inv.m_player, "Grid", TopLeft, TopLeft, 13f, -53f, 8 * 74f - 4f, 4 * 74f - 4f);
         inv.m_playerGrid = grid.gameObject.AddComponent<InventoryGrid>();
         inv.m_playerGrid.m_gridRoot = grid;
-        RectTransform container = Rect(root, "Container", TopLeft, TopLeft, 200f, -580f, 618f, 300f);
+        RectTransform container = Rect(root, "ChestPanel", TopLeft, TopLeft, 200f, -580f, 618f, 300f);
         Image(container, inv.m_player.GetComponent<Image>().sprite, Color.white, true);
         RectTransform takeAll = Rect(container, "TakeAll", new Vector2(1f, 0f), new Vector2(1f, 0f), -13f, 13f, 120f, 32f);
         Image(takeAll, Region(atlas, "button", 64, 0, 64, 32, 8, new Color(0.55f, 0.4f, 0.25f)), Color.white, true);
@@ -205,7 +205,7 @@ internal static class Build
         chat.m_input = input.gameObject.AddComponent<TMP_InputField>();
         chat.m_input.textComponent = Text(Fill(input, "Text", 4f), "", 18f);
         chat.SetFocus(false);
-        ZRoutedRpc.instance.Register<ZPackage>(Chat.Rpc, chat.RPC_ChatMessage);
+        ZRoutedRpc.instance.Register<ZPackage>(Chat.Rpc, chat.Receive);
         Chat.instance = chat;
     }
 
@@ -228,12 +228,12 @@ internal static class Build
         TextInput.instance.m_panel = panel.gameObject;
         panel.gameObject.SetActive(false);
 
-        MessageHud.instance = Fill(gui, "MessageHud", 0f).gameObject.AddComponent<MessageHud>();
-        MessageHud.instance.m_messageText = Text(Rect(MessageHud.instance.transform, "TopLeftMessage", TopLeft, TopLeft, 20f, -20f, 600f, 120f), "", 20f);
-        MessageHud.instance.m_messageCenterText = Text(Rect(MessageHud.instance.transform, "CenterMessage", Mid, Mid, 0f, 200f, 900f, 100f), "", 28f);
+        MessageHud.instance = Fill(gui, "Messages", 0f).gameObject.AddComponent<MessageHud>();
+        MessageHud.instance.m_topLeftText = Text(Rect(MessageHud.instance.transform, "TopLeft", TopLeft, TopLeft, 20f, -20f, 600f, 120f), "", 20f);
+        MessageHud.instance.m_centerText = Text(Rect(MessageHud.instance.transform, "Center", Mid, Mid, 0f, 200f, 900f, 100f), "", 28f);
 
         Menu.instance = Fill(gui, "Menu", 0f).gameObject.AddComponent<Menu>();
-        RectTransform dim = Fill(Menu.instance.transform, "menu", 0f);
+        RectTransform dim = Fill(Menu.instance.transform, "Dim", 0f);
         Image(dim, null, new Color(0f, 0f, 0f, 0.5f), true);
         Text(Rect(dim, "Title", Mid, Mid, 0f, 0f, 300f, 60f), "Menu", 32f);
         Menu.instance.m_root = dim.gameObject;

@@ -20,20 +20,20 @@ namespace Host
             "Wood\t$item_wood\tWood\t50\tMaterial",
             "Stone\t$item_stone\tStone\t50\tMaterial",
             "Resin\t$item_resin\tResin\t50\tMaterial",
-            "AxeBronze\t$item_axe_bronze\tBronze axe\t1\tOneHandedWeapon",
-            "SwordIron\t$item_sword_iron\tIron sword\t1\tOneHandedWeapon",
-            "Club\t$item_club\tClub\t1\tOneHandedWeapon",
-            "ShieldWood\t$item_shield_wood\tWood shield\t1\tShield",
+            "AxeBronze\t$item_axebronze\tBronze axe\t1\tWeapon",
+            "SwordIron\t$item_swordiron\tIron sword\t1\tWeapon",
+            "Club\t$item_club\tClub\t1\tWeapon",
+            "ShieldWood\t$item_shieldwood\tWood shield\t1\tShield",
         };
 
         // The status effects: name, $token, words.
         public static readonly string[] Effects =
         {
-            "Rested\t$se_rested_name\tRested",
-            "Wet\t$se_wet_name\tWet",
-            "Cold\t$se_cold_name\tCold",
-            "Poison\t$se_poison_name\tPoisoned",
-            "MeadHealthMinor\t$se_meadhealthminor_name\tMinor healing mead",
+            "Rested\t$effect_rested\tRested",
+            "Wet\t$effect_wet\tWet",
+            "Cold\t$effect_cold\tCold",
+            "Poison\t$effect_poison\tPoisoned",
+            "Mead\t$effect_mead\tHealing mead",
         };
 
         private sealed class Joined

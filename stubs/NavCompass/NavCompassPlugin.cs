@@ -64,7 +64,7 @@ namespace NavCompass
         {
             if (_font != null) return _font;
             foreach (Font f in Resources.FindObjectsOfTypeAll<Font>())
-                if (f.name == "Norse") _font = TMP_FontAsset.CreateFontAsset(f);
+                if (f.name == "AveriaSerifLibre-Regular") _font = TMP_FontAsset.CreateFontAsset(f);
             return _font;
         }
     }
