@@ -4,120 +4,119 @@
 using System;
 using System.Collections.Generic;
 
-namespace Server
+namespace Server;
+
+// One connected player as the server lists them.
+public sealed class ServerPlayer
 {
-    // One connected player as the server lists them.
-    public sealed class ServerPlayer
-    {
-        public string Name = "";
-        public long Peer;
-        public string PlatformId = "";
-        public float X, Y, Z;
+    public string Name = "";
+    public long Peer;
+    public string PlatformId = "";
+    public float X, Y, Z;
 
-        public ServerPlayer Copy() { return (ServerPlayer)MemberwiseClone(); }
+    public ServerPlayer Copy() { return (ServerPlayer)MemberwiseClone(); }
+}
+
+// A routed RPC waiting for its target.
+public sealed class RoutedCall
+{
+    public long Sender;
+    public long Target;
+    public string Method = "";
+    public byte[] Data = new byte[0];
+}
+
+public static class GameServer
+{
+    private static readonly object Gate = new object();
+    private static readonly List<ServerPlayer> Players = new List<ServerPlayer>();
+    private static readonly Dictionary<long, List<RoutedCall>> Queues = new Dictionary<long, List<RoutedCall>>();
+    // A platform id is tied to the account, here the player's name, so it survives a reconnect.
+    private static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private static long _nextPeer;
+
+    static GameServer() { Reset(); }
+
+    // Forgets every player, account and queued call, as for a new world.
+    public static void Reset()
+    {
+        lock (Gate)
+        {
+            Players.Clear();
+            Queues.Clear();
+            Accounts.Clear();
+            _nextPeer = 1000;
+        }
     }
 
-    // A routed RPC waiting for its target.
-    public sealed class RoutedCall
+    // A new connection: a fresh peer id, the account's platform id.
+    public static ServerPlayer Connect(string name)
     {
-        public long Sender;
-        public long Target;
-        public string Method = "";
-        public byte[] Data = new byte[0];
+        lock (Gate)
+        {
+            string id;
+            if (!Accounts.TryGetValue(name, out id))
+            {
+                id = "Steam_" + (76561198000000001L + Accounts.Count);
+                Accounts[name] = id;
+            }
+            ServerPlayer p = new ServerPlayer { Name = name, Peer = ++_nextPeer, PlatformId = id };
+            Players.Add(p);
+            Queues[p.Peer] = new List<RoutedCall>();
+            return p.Copy();
+        }
     }
 
-    public static class GameServer
+    public static void Disconnect(long peer)
     {
-        private static readonly object Gate = new object();
-        private static readonly List<ServerPlayer> Players = new List<ServerPlayer>();
-        private static readonly Dictionary<long, List<RoutedCall>> Queues = new Dictionary<long, List<RoutedCall>>();
-        // A platform id is tied to the account, here the player's name, so it survives a reconnect.
-        private static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static long _nextPeer;
-
-        static GameServer() { Reset(); }
-
-        // Forgets every player, account and queued call, as for a new world.
-        public static void Reset()
+        lock (Gate)
         {
-            lock (Gate)
+            Players.RemoveAll(p => p.Peer == peer);
+            Queues.Remove(peer);
+        }
+    }
+
+    public static List<ServerPlayer> PlayerList()
+    {
+        lock (Gate)
+        {
+            List<ServerPlayer> list = new List<ServerPlayer>();
+            foreach (ServerPlayer p in Players) list.Add(p.Copy());
+            return list;
+        }
+    }
+
+    public static void SetPosition(long peer, float x, float y, float z)
+    {
+        lock (Gate)
+        {
+            foreach (ServerPlayer p in Players)
+                if (p.Peer == peer) { p.X = x; p.Y = y; p.Z = z; }
+        }
+    }
+
+    // Queues a call for its target; target 0 means every connected peer but the sender.
+    public static void Route(long sender, long target, string method, byte[] data)
+    {
+        lock (Gate)
+        {
+            foreach (ServerPlayer p in Players)
             {
-                Players.Clear();
-                Queues.Clear();
-                Accounts.Clear();
-                _nextPeer = 1000;
+                if (target == 0 ? p.Peer == sender : p.Peer != target) continue;
+                Queues[p.Peer].Add(new RoutedCall { Sender = sender, Target = p.Peer, Method = method, Data = (byte[])data.Clone() });
             }
         }
+    }
 
-        // A new connection: a fresh peer id, the account's platform id.
-        public static ServerPlayer Connect(string name)
+    // Takes every call queued for the peer, oldest first.
+    public static List<RoutedCall> Take(long peer)
+    {
+        lock (Gate)
         {
-            lock (Gate)
-            {
-                string id;
-                if (!Accounts.TryGetValue(name, out id))
-                {
-                    id = "Steam_" + (76561198000000001L + Accounts.Count);
-                    Accounts[name] = id;
-                }
-                ServerPlayer p = new ServerPlayer { Name = name, Peer = ++_nextPeer, PlatformId = id };
-                Players.Add(p);
-                Queues[p.Peer] = new List<RoutedCall>();
-                return p.Copy();
-            }
-        }
-
-        public static void Disconnect(long peer)
-        {
-            lock (Gate)
-            {
-                Players.RemoveAll(p => p.Peer == peer);
-                Queues.Remove(peer);
-            }
-        }
-
-        public static List<ServerPlayer> PlayerList()
-        {
-            lock (Gate)
-            {
-                List<ServerPlayer> list = new List<ServerPlayer>();
-                foreach (ServerPlayer p in Players) list.Add(p.Copy());
-                return list;
-            }
-        }
-
-        public static void SetPosition(long peer, float x, float y, float z)
-        {
-            lock (Gate)
-            {
-                foreach (ServerPlayer p in Players)
-                    if (p.Peer == peer) { p.X = x; p.Y = y; p.Z = z; }
-            }
-        }
-
-        // Queues a call for its target; target 0 means every connected peer but the sender.
-        public static void Route(long sender, long target, string method, byte[] data)
-        {
-            lock (Gate)
-            {
-                foreach (ServerPlayer p in Players)
-                {
-                    if (target == 0 ? p.Peer == sender : p.Peer != target) continue;
-                    Queues[p.Peer].Add(new RoutedCall { Sender = sender, Target = p.Peer, Method = method, Data = (byte[])data.Clone() });
-                }
-            }
-        }
-
-        // Takes every call queued for the peer, oldest first.
-        public static List<RoutedCall> Take(long peer)
-        {
-            lock (Gate)
-            {
-                List<RoutedCall> q;
-                if (!Queues.TryGetValue(peer, out q)) return new List<RoutedCall>();
-                Queues[peer] = new List<RoutedCall>();
-                return q;
-            }
+            List<RoutedCall> q;
+            if (!Queues.TryGetValue(peer, out q)) return new List<RoutedCall>();
+            Queues[peer] = new List<RoutedCall>();
+            return q;
         }
     }
 }

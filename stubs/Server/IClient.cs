@@ -2,22 +2,21 @@
 // in that player's own load context.
 using System;
 
-namespace Server
+namespace Server;
+
+public interface IClient
 {
-    public interface IClient
-    {
-        string Name { get; }
+    string Name { get; }
 
-        // One frame of 0.1 s of game time.
-        void Frame();
+    // One frame of 0.1 s of game time.
+    void Frame();
 
-        // Runs one per-player verb (see the host's commands) and returns what it prints.
-        string Do(string verb, string[] args);
+    // Runs one per-player verb (see the host's commands) and returns what it prints.
+    string Do(string verb, string[] args);
 
-        // Receives "message: ...", "chat: ..." and "log: ..." lines as they happen.
-        Action<string> Print { set; }
+    // Receives "message: ...", "chat: ..." and "log: ..." lines as they happen.
+    Action<string> Print { set; }
 
-        // Leaves the server; the client runs no more frames.
-        void Quit();
-    }
+    // Leaves the server; the client runs no more frames.
+    void Quit();
 }
