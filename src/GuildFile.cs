@@ -1,14 +1,5 @@
 namespace Warband
 {
-    // A role in the guild.
-    internal enum GuildRole
-    {
-        Member  = 0,
-        Officer = 1,
-        Officer2= 2,
-        Master  = 3
-    }
-
     // One member of the guild.
     internal class GuildEntry
     {
