@@ -95,7 +95,7 @@ public class Player : Humanoid
     public float GetMaxStamina() => m_maxStamina;
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
-    public Character GetHoverCharacter() => m_hovering;
+    public Character GetHoverCreature() => m_hovering;
 
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -246,6 +246,8 @@ public class ItemDrop : MonoBehaviour
             c.m_customData = new Dictionary<string, string>(m_customData);
             return c;
         }
+
+        public Sprite GetIcon() => m_shared.m_icon;
     }
 
     // The item lies in the world.
@@ -298,7 +300,7 @@ public class SEMan
     // A fresh copy of the ObjectDB effect; adding one that is running restarts it.
     public StatusEffect Add(int nameHash, float ttl)
     {
-        StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.FindEffect(nameHash) : null;
+        StatusEffect prefab = ObjectDB.instance != null ? ObjectDB.instance.GetStatusEffect(nameHash) : null;
         if (prefab == null) return null;
         m_statusEffects.RemoveAll(s => s.NameHash() == nameHash);
         StatusEffect se = Object.Instantiate(prefab);
@@ -328,7 +330,7 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public StatusEffect FindEffect(int nameHash)
+    public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect s in m_effects)
             if (s.NameHash() == nameHash) return s;

@@ -27,6 +27,18 @@ public class Texture : Object
 
 public sealed class Texture2D : Texture
 {
+    private static Texture2D s_white;
+    public static Texture2D whiteTexture
+    {
+        get
+        {
+            if (s_white != null) return s_white;
+            s_white = new Texture2D(1, 1);
+            s_white.SetPixel(0, 0, Color.white);
+            return s_white;
+        }
+    }
+
     public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
     public Texture2D(int width, int height, TextureFormat format, bool mipChain)

@@ -182,7 +182,8 @@ public static class GUI
     internal static Rect Clip = new Rect(0f, 0f, Screen.width, Screen.height);
     internal static readonly List<Drawn> Record = new List<Drawn>();
     internal static List<Drawn> LastRepaint = new List<Drawn>();
-    private static int s_nextId, s_focus, s_dragWindow = -1;
+    private static int s_nextId, s_dragWindow = -1;
+    internal static int s_focus;
     private static bool s_focusTaken, s_dragAllowed;
 
     private static EventType s_eventType;
@@ -569,4 +570,10 @@ public static class GUILayout
         Groups.RemoveAt(Groups.Count - 1);
         return new Vector2(g.ContentW, g.ContentH);
     }
+}
+
+// Which IMGUI control has the keyboard: 0 when none does.
+public static class GUIUtility
+{
+    public static int keyboardControl { get => GUI.s_focus; set => GUI.s_focus = value; }
 }
