@@ -254,7 +254,8 @@ namespace Warband
             foreach (Member m in online) Row(g, m.UserId, m.Name, m.Peer == Party.Me ? "  (you)" : "");
             foreach (GuildEntry e in new List<GuildEntry>(Party.OfflineMembers)) Row(g, e.UserId, e.Name, "  (offline)");
 
-            if (GUILayout.Button("Leave the guild")) Party.Leave();
+            // A leader who leaves hands the lead to an officer, or else to the first member.
+            if (GUILayout.Button(Party.IsLeader ? "Leave the guild (the lead passes on)" : "Leave the guild")) Party.Leave();
         }
 
         // One member: name, role, and the changes the roster allows me to make to them.
