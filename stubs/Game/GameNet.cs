@@ -119,8 +119,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() => (int)m_stream.Length;
 
     public void Write(int v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }

@@ -122,7 +122,7 @@ public class MessageHud : MonoBehaviour
     private readonly List<KeyValuePair<string, float>> m_topLeft = new List<KeyValuePair<string, float>>();
     private float m_centerUntil;
 
-    public void Show(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void Show(MessageType type, string text, int amount, Sprite icon)
     {
         if (amount > 0) text += " x" + amount;
         Runtime.Out.Line("message: " + text.Replace("\n", " | "));
@@ -199,7 +199,7 @@ public class InventoryGrid : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum MapMode { None, Small, Large }
+    public enum MapMode { Small, Large }
     public enum PinType { Pin, Ping, Player }
 
     public class PinData

@@ -97,7 +97,7 @@ public class Player : Humanoid
     public float GetMaxEitr() => m_maxEitr;
     public Character GetHoverCreature() => m_hovering;
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon)
     {
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.Show(type, msg, amount, icon);
     }
@@ -165,9 +165,8 @@ public class Inventory
 
     private int EmptySlots() => m_width * m_height - m_inventory.Count;
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    public bool CanAddItem(ItemDrop.ItemData item, int stack)
     {
-        if (stack < 0) stack = item.m_stack;
         int room = EmptySlots() * item.m_shared.m_maxStack;
         foreach (ItemDrop.ItemData it in m_inventory)
             if (Stacks(it, item)) room += it.m_shared.m_maxStack - it.m_stack;
@@ -215,7 +214,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum Kind { None, Material, Weapon, Shield }
+        public enum Kind { Material, Weapon, Shield }
 
         public class SharedData
         {

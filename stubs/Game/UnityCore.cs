@@ -9,7 +9,7 @@ using System.Reflection;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
 public class Object
 {
@@ -24,7 +24,6 @@ public class Object
     private static bool Dead(Object o) => (object)o == null || o.m_destroyed;
     public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !Dead(o);
 
     // Destroyed at once rather than at the end of the frame.
     public static void Destroy(Object o)
@@ -174,7 +173,6 @@ public class Transform : Component
     internal Vector3 m_localScale = Vector3.one;
 
     public virtual Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-    public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
     public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
     public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
     public Quaternion rotation
@@ -388,7 +386,7 @@ public static class Screen
     public static int height => 1080;
 }
 
-public enum CursorLockMode { None, Locked, Confined }
+public enum CursorLockMode { None, Locked }
 
 public static class Cursor
 {

@@ -10,10 +10,10 @@ using UnityEngine.Rendering;
 namespace UnityEngine;
 
 public enum TextureFormat { RGBA32 }
-public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureWrapMode { Clamp = 1 }
 public enum RenderTextureFormat { ARGB32 }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
-public enum RenderingPath { Forward, DeferredShading }
+public enum RenderTextureReadWrite { sRGB }
+public enum RenderingPath { Forward }
 
 public class Texture : Object
 {
@@ -110,7 +110,6 @@ public sealed class Sprite : Object
 
 public sealed class Font : Object
 {
-    public int fontSize = 16;
     internal Font(string name) { this.name = name; }
 }
 

@@ -10,10 +10,9 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine;
 
-public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12 }
-public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+public enum FontStyle { Bold = 1 }
+public enum TextAnchor { MiddleCenter = 4 }
 
 public sealed class Event
 {
@@ -23,11 +22,9 @@ public sealed class Event
     public int button;
     public KeyCode keyCode;
     public char character;
-    public bool shift, control, alt;
-    // Screen pixels, y from the top; mousePosition is that point in the current GUI space.
+    public bool shift, control;
+    // Screen pixels, y from the top.
     internal Vector2 m_screenMouse;
-
-    public Vector2 mousePosition { get => GUI.ToLocal(m_screenMouse); set => m_screenMouse = GUI.ToScreen(value); }
 
     public void Use()
     {
@@ -56,11 +53,8 @@ public sealed class GUIContent
 {
     public string text = "";
     public Texture image;
-    public string tooltip = "";
-    public GUIContent() { }
     public GUIContent(string text) { this.text = text ?? ""; }
     public GUIContent(Texture image) { this.image = image; }
-    public GUIContent(string text, Texture image) { this.text = text ?? ""; this.image = image; }
     internal string Shown => text.Length > 0 || image == null ? text : image.name;
 }
 
@@ -75,7 +69,7 @@ public sealed class GUIStyle
     public int fontSize;
     public FontStyle fontStyle;
     public TextAnchor alignment;
-    public bool wordWrap, richText = true;
+    public bool wordWrap;
     public float fixedWidth, fixedHeight;
     public string name = "";
 
@@ -103,15 +97,6 @@ public sealed class GUIStyle
         foreach (string l in lines) longest = Math.Max(longest, l.Length);
         float w = longest * CharWidth + padding.horizontal + (content.image != null ? Row : 0f);
         return new Vector2((float)Math.Ceiling(w), lines.Length * Row);
-    }
-
-    public float CalcHeight(GUIContent content, float width)
-    {
-        int perLine = Math.Max(1, (int)((width - padding.horizontal) / CharWidth));
-        int rows = 0;
-        foreach (string l in Plain(content.text).Split('\n'))
-            rows += wordWrap ? Math.Max(1, (l.Length + perLine - 1) / perLine) : 1;
-        return rows * Row;
     }
 }
 
@@ -219,7 +204,6 @@ public static class GUI
     }
 
     internal static Vector2 ToScreen(Vector2 p) => matrix.MultiplyPoint3x4(p + Offset);
-    internal static Vector2 ToLocal(Vector2 s) => (Vector2)matrix.inverse.MultiplyPoint3x4(s) - Offset;
 
     internal static Rect ToScreen(Rect r)
     {
@@ -253,17 +237,9 @@ public static class GUI
         return true;
     }
 
-    public static void Label(Rect r, string text) { Draw("Label", text, r); }
     public static void Label(Rect r, string text, GUIStyle style) { Draw("Label", text, r); }
-    public static void Label(Rect r, GUIContent content) { Draw("Label", content.Shown, r); }
     public static void Label(Rect r, GUIContent content, GUIStyle style) { Draw("Label", content.Shown, r); }
-    public static void Box(Rect r, string text) { Draw("Box", text, r); }
-    public static void Box(Rect r, string text, GUIStyle style) { Draw("Box", text, r); }
-    public static void Box(Rect r, GUIContent content) { Draw("Box", content.Shown, r); }
-    public static void Box(Rect r, GUIContent content, GUIStyle style) { Draw("Box", content.Shown, r); }
     public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
-    public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
-    public static bool Button(Rect r, GUIContent content) => Button(r, content, skin.button);
 
     public static bool Button(Rect r, GUIContent content, GUIStyle style)
     {
@@ -277,9 +253,6 @@ public static class GUI
         return Clicked(r) ? !value : value;
     }
 
-    public static string TextField(Rect r, string text) => TextField(r, text, -1, skin.textField);
-    public static string TextField(Rect r, string text, int maxLength) => TextField(r, text, maxLength, skin.textField);
-    public static string TextField(Rect r, string text, GUIStyle style) => TextField(r, text, -1, style);
 
     public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
     {
@@ -302,12 +275,8 @@ public static class GUI
     }
 
     public static void DrawTexture(Rect r, Texture image) { Draw("Texture", image != null ? image.name : "", r); }
-    public static void DrawTexture(Rect r, Texture image, ScaleMode mode) { Draw("Texture", image != null ? image.name : "", r); }
     public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { Draw("Texture", image != null ? image.name : "", r); }
 
-    public static Rect Window(int id, Rect r, WindowFunction func, string text) => Window(id, r, func, new GUIContent(text), skin.window);
-    public static Rect Window(int id, Rect r, WindowFunction func, string text, GUIStyle style) => Window(id, r, func, new GUIContent(text), style);
-    public static Rect Window(int id, Rect r, WindowFunction func, GUIContent content) => Window(id, r, func, content, skin.window);
     public static Rect Window(int id, Rect r, WindowFunction func, GUIContent content, GUIStyle style) => DoWindow(id, r, func, content.Shown, style ?? skin.window, false);
 
     // The whole window drags with the mouse, for a press that no control inside took.
@@ -425,27 +394,19 @@ public static class GUILayout
     }
 
     public static GUILayoutOption Width(float w) => new GUILayoutOption(true, w);
-    public static GUILayoutOption Height(float h) => new GUILayoutOption(false, h);
 
     public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
-    public static void Label(Texture image, params GUILayoutOption[] options) => Label(new GUIContent(image), GUI.skin.label, options);
-    public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
     public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GUI.Label(Place(content, style, options, 0f), content, style); }
 
     public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
-    public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
-    public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
     public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Place(content, style, options, 0f), content, style);
 
-    public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
     public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) =>
         GUI.Toggle(Place(new GUIContent(text), style, options, 0f), value, new GUIContent(text));
 
     // An empty field is still wide enough to click.
     public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
-    public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-    public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
     private static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
         GUI.TextField(Place(new GUIContent(text), style, options, 120f), text, maxLength, style);
 
@@ -456,25 +417,8 @@ public static class GUILayout
         if (g.Horizontal) g.ContentW = g.Cursor; else g.ContentH = g.Cursor;
     }
 
-    // Takes a share of what the group had left over the last time it was laid out.
-    public static void FlexibleSpace()
-    {
-        Group g = Top;
-        g.Flex++;
-        float length = g.Horizontal ? g.Width : g.Height;
-        Vector2 last;
-        if (length <= 0f || !Last.TryGetValue(g.Seq, out last) || last.y < 1f) return;
-        float fill = Math.Max(0f, (length - last.x) / last.y);
-        g.Flexed += fill;
-        Space(fill);
-    }
-
     public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(true, null, options);
-    public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => Begin(true, style, options);
     public static void EndHorizontal() => End();
-    public static void BeginVertical(params GUILayoutOption[] options) => Begin(false, null, options);
-    public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => Begin(false, style, options);
-    public static void EndVertical() => End();
 
     private static void Begin(bool horizontal, GUIStyle style, GUILayoutOption[] options)
     {
@@ -507,7 +451,6 @@ public static class GUILayout
         if (g.Style != null) GUI.Draw("Box", "", r);
     }
 
-    public static Vector2 BeginScrollView(Vector2 position, params GUILayoutOption[] options) => BeginScrollView(position, GUI.skin.scrollView, options);
 
     public static Vector2 BeginScrollView(Vector2 position, GUIStyle style, params GUILayoutOption[] options)
     {
@@ -534,18 +477,6 @@ public static class GUILayout
         return position;
     }
 
-    public static void EndScrollView()
-    {
-        Group g = Top;
-        if (!g.Scroll) throw new InvalidOperationException("GUILayout: EndScrollView without BeginScrollView");
-        Groups.RemoveAt(Groups.Count - 1);
-        Last[g.Seq] = new Vector2(g.ContentH, 0f);
-        GUI.Clip = Clips[Clips.Count - 1];
-        Clips.RemoveAt(Clips.Count - 1);
-    }
-
-    public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, params GUILayoutOption[] options) =>
-        Window(id, r, func, new GUIContent(text), GUI.skin.window, options);
     public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) =>
         Window(id, r, func, new GUIContent(text), style, options);
 

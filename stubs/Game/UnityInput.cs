@@ -26,8 +26,6 @@ public static class Input
 
     public static bool GetKey(KeyCode k) => Held.Contains(k);
     public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
-    public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
-    public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
     public static bool GetMouseButtonDown(int b) => Down.Contains(KeyCode.Mouse0 + b);
     public static bool GetMouseButtonUp(int b) => Up.Contains(KeyCode.Mouse0 + b);
     public static Vector3 mousePosition => new Vector3(Mouse.x, Screen.height - Mouse.y, 0f);

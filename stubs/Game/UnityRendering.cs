@@ -5,9 +5,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering;
 
-public enum CameraEvent { BeforeForwardOpaque, AfterForwardOpaque, BeforeImageEffects, AfterImageEffects, AfterEverything, AfterHaloAndLensFlares }
-public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-public enum StencilOp { Keep, Zero, Replace, IncrementSaturate, DecrementSaturate, Invert, IncrementWrap, DecrementWrap }
+public enum CameraEvent { AfterHaloAndLensFlares }
+public enum CompareFunction { Equal = 3, Always = 8 }
+public enum StencilOp { Keep, Replace = 2 }
 
 public sealed class CommandBuffer
 {

@@ -16,8 +16,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_calls.Add(call); }
-        public void RemoveListener(UnityAction call) { m_calls.Remove(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
     }
 }
@@ -40,10 +38,7 @@ namespace UnityEngine.UI
         public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-    }
+    public class RawImage : MaskableGraphic { }
 
     public class Selectable : MonoBehaviour
     {
@@ -123,9 +118,9 @@ namespace UnityEngine.EventSystems
 namespace TMPro
 {
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, Baseline }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum FontStyles { Bold = 1 }
+    public enum TextAlignmentOptions { TopLeft, Center = 4 }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject
     {

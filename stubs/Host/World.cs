@@ -80,8 +80,6 @@ public sealed class World : IDisposable
         GameServer.Reset();
     }
 
-    public IEnumerable<string> Players => m_order;
-
     // <root>/<NAME>/config, the same folder for every join under that name.
     public string ConfigFolder(string name)
     {
@@ -128,8 +126,6 @@ public sealed class World : IDisposable
             foreach (string line in text.Split('\n')) Collect(name, line);
         return text;
     }
-
-    public IClient Client(string name) => Get(name).Client;
 
     // What this player printed, without the name prefix.
     public IReadOnlyList<string> Lines(string name) => Get(name).Lines;

@@ -6,8 +6,6 @@ namespace Server;
 
 public interface IClient
 {
-    string Name { get; }
-
     // One frame of 0.1 s of game time.
     void Frame();
 
