@@ -52,10 +52,7 @@ public sealed class GUIStyleState
 public sealed class GUIContent
 {
     public string text = "";
-    public Texture image;
     public GUIContent(string text) { this.text = text ?? ""; }
-    public GUIContent(Texture image) { this.image = image; }
-    internal string Shown => text.Length > 0 || image == null ? text : image.name;
 }
 
 public sealed class GUIStyle
@@ -95,7 +92,7 @@ public sealed class GUIStyle
         string[] lines = Plain(content.text).Split('\n');
         int longest = 0;
         foreach (string l in lines) longest = Math.Max(longest, l.Length);
-        float w = longest * CharWidth + padding.horizontal + (content.image != null ? Row : 0f);
+        float w = longest * CharWidth + padding.horizontal;
         return new Vector2((float)Math.Ceiling(w), lines.Length * Row);
     }
 }
@@ -180,7 +177,6 @@ public static class GUI
         Record.Clear();
         s_nextId = 0;
         s_focusTaken = false;
-        GUILayout.ResetEvent();
     }
 
     // Before each OnGUI call, the global GUI state starts afresh.
@@ -238,19 +234,13 @@ public static class GUI
     }
 
     public static void Label(Rect r, string text, GUIStyle style) { Draw("Label", text, r); }
-    public static void Label(Rect r, GUIContent content, GUIStyle style) { Draw("Label", content.Shown, r); }
+    public static void Label(Rect r, GUIContent content, GUIStyle style) { Draw("Label", content.text, r); }
     public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
 
     public static bool Button(Rect r, GUIContent content, GUIStyle style)
     {
-        Draw("Button", content.Shown, r);
+        Draw("Button", content.text, r);
         return Clicked(r);
-    }
-
-    internal static bool Toggle(Rect r, bool value, GUIContent content)
-    {
-        Draw(value ? "Toggle on" : "Toggle off", content.Shown, r);
-        return Clicked(r) ? !value : value;
     }
 
 
@@ -277,28 +267,24 @@ public static class GUI
     public static void DrawTexture(Rect r, Texture image) { Draw("Texture", image != null ? image.name : "", r); }
     public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { Draw("Texture", image != null ? image.name : "", r); }
 
-    public static Rect Window(int id, Rect r, WindowFunction func, GUIContent content, GUIStyle style) => DoWindow(id, r, func, content.Shown, style ?? skin.window, false);
 
     // The whole window drags with the mouse, for a press that no control inside took.
     public static void DragWindow() { s_dragAllowed = true; }
 
-    internal static Rect DoWindow(int id, Rect r, WindowFunction func, string title, GUIStyle style, bool layout)
+    internal static Rect DoWindow(int id, Rect r, WindowFunction func, string title, GUIStyle style)
     {
         int index = Draw("Window", title, r);
         Vector2 offset = Offset;
         bool outerDrag = s_dragAllowed;
         s_dragAllowed = false;
         Offset += r.position;
-        if (layout) GUILayout.BeginWindow(style.padding, r.width - style.padding.horizontal);
+        GUILayout.BeginWindow(style.padding, r.width - style.padding.horizontal);
         try { func(id); }
         finally
         {
-            if (layout)
-            {
-                Vector2 content = GUILayout.EndWindow();
-                r.width = Math.Max(r.width, content.x + style.padding.horizontal);
-                r.height = Math.Max(r.height, content.y + style.padding.vertical);
-            }
+            Vector2 content = GUILayout.EndWindow();
+            r.width = Math.Max(r.width, content.x + style.padding.horizontal);
+            r.height = Math.Max(r.height, content.y + style.padding.vertical);
             Offset = offset;
         }
         if (index >= 0) Record[index].Rect = ToScreen(r);
@@ -315,9 +301,8 @@ public static class GUI
 
 public sealed class GUILayoutOption
 {
-    internal readonly bool IsWidth;
     internal readonly float Value;
-    internal GUILayoutOption(bool isWidth, float value) { IsWidth = isWidth; Value = value; }
+    internal GUILayoutOption(float value) { Value = value; }
 }
 
 public static class GUILayout
@@ -327,37 +312,27 @@ public static class GUILayout
     private sealed class Group
     {
         public bool Horizontal;
-        public float X, Y, Width, Height;   // Width/Height 0: not fixed
-        public float Cursor, ContentW, ContentH, Flexed;
+        public float X, Y, Width;   // Width 0: not fixed
+        public float Cursor, ContentW, ContentH;
         public bool Any;
-        public int Seq, Flex;
         public bool Scroll;
-        public GUIStyle Style;
-        public float FixedW, FixedH;
+        public float FixedW;
     }
 
     private static readonly List<Group> Groups = new List<Group>();
-    private static readonly List<Rect> Clips = new List<Rect>();
-    private static int s_seq;
-    // What each group measured the last time round: natural length and number of flexible spaces.
-    private static readonly Dictionary<int, Vector2> Last = new Dictionary<int, Vector2>();
-
-    internal static void ResetEvent() { s_seq = 0; }
 
     internal static void ResetCall()
     {
         Groups.Clear();
-        Clips.Clear();
-        Groups.Add(new Group { Width = Screen.width, Seq = s_seq++ });
+        Groups.Add(new Group { Width = Screen.width });
     }
 
     private static Group Top => Groups[Groups.Count - 1];
 
-    private static float Opt(GUILayoutOption[] options, bool width, float fallback)
+    private static float Opt(GUILayoutOption[] options, float fallback)
     {
         if (options != null)
-            foreach (GUILayoutOption o in options)
-                if (o.IsWidth == width) return o.Value;
+            foreach (GUILayoutOption o in options) return o.Value;
         return fallback;
     }
 
@@ -388,12 +363,12 @@ public static class GUILayout
     private static Rect Place(GUIContent content, GUIStyle style, GUILayoutOption[] options, float minWidth)
     {
         Vector2 size = style.CalcSize(content);
-        float w = Opt(options, true, style.fixedWidth > 0f ? style.fixedWidth : Math.Max(minWidth, size.x));
-        float h = Opt(options, false, style.fixedHeight > 0f ? style.fixedHeight : size.y);
+        float w = Opt(options, style.fixedWidth > 0f ? style.fixedWidth : Math.Max(minWidth, size.x));
+        float h = style.fixedHeight > 0f ? style.fixedHeight : size.y;
         return Next(w, h);
     }
 
-    public static GUILayoutOption Width(float w) => new GUILayoutOption(true, w);
+    public static GUILayoutOption Width(float w) => new GUILayoutOption(w);
 
     public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
     public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
@@ -401,9 +376,6 @@ public static class GUILayout
 
     public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
     public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Place(content, style, options, 0f), content, style);
-
-    public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) =>
-        GUI.Toggle(Place(new GUIContent(text), style, options, 0f), value, new GUIContent(text));
 
     // An empty field is still wide enough to click.
     public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
@@ -417,25 +389,19 @@ public static class GUILayout
         if (g.Horizontal) g.ContentW = g.Cursor; else g.ContentH = g.Cursor;
     }
 
-    public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(true, null, options);
+    public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(options);
     public static void EndHorizontal() => End();
 
-    private static void Begin(bool horizontal, GUIStyle style, GUILayoutOption[] options)
+    private static void Begin(GUILayoutOption[] options)
     {
         Group parent = Top;
-        RectOffset pad = style != null ? style.padding : new RectOffset();
-        float w = Opt(options, true, 0f), h = Opt(options, false, 0f);
+        float w = Opt(options, 0f);
         // A group stretches across a vertical parent of known width.
         float width = w > 0f ? w : parent.Horizontal ? 0f : parent.Width;
         float gap = parent.Any ? Spacing : 0f;
         float x = parent.Horizontal ? parent.X + parent.Cursor + gap : parent.X;
         float y = parent.Horizontal ? parent.Y : parent.Y + parent.Cursor + gap;
-        Groups.Add(new Group
-        {
-            Horizontal = horizontal, X = x + pad.left, Y = y + pad.top,
-            Width = width > 0f ? width - pad.horizontal : 0f, Height = h > 0f ? h - pad.vertical : 0f,
-            Seq = s_seq++, Style = style, FixedW = w, FixedH = h
-        });
+        Groups.Add(new Group { Horizontal = true, X = x, Y = y, Width = width > 0f ? width : 0f, FixedW = w });
     }
 
     private static void End()
@@ -443,38 +409,8 @@ public static class GUILayout
         if (Groups.Count < 2) throw new InvalidOperationException("GUILayout: End without Begin");
         Group g = Top;
         Groups.RemoveAt(Groups.Count - 1);
-        Last[g.Seq] = new Vector2((g.Horizontal ? g.ContentW : g.ContentH) - g.Flexed, g.Flex);
-        RectOffset pad = g.Style != null ? g.Style.padding : new RectOffset();
-        float w = g.FixedW > 0f ? g.FixedW : (g.Flex > 0 && g.Width > 0f ? g.Width : g.ContentW) + pad.horizontal;
-        float h = g.FixedH > 0f ? g.FixedH : g.ContentH + pad.vertical;
-        Rect r = Next(w, h);
-        if (g.Style != null) GUI.Draw("Box", "", r);
-    }
-
-
-    public static Vector2 BeginScrollView(Vector2 position, GUIStyle style, params GUILayoutOption[] options)
-    {
-        Group parent = Top;
-        float w = Opt(options, true, !parent.Horizontal && parent.Width > 0f ? parent.Width : 200f);
-        float h = Opt(options, false, 200f);
-        Rect view = Next(w, h);
-        int seq = s_seq++;
-        Vector2 last;
-        float content = Last.TryGetValue(seq, out last) ? last.x : 0f;
-        Event e = Event.current;
-        if (e != null && e.type == EventType.ScrollWheel && GUI.Over(view))
-        {
-            position.y += e.delta.y * 10f;
-            e.Use();
-        }
-        position = new Vector2(0f, Mathf.Clamp(position.y, 0f, Math.Max(0f, content - h)));
-        GUI.Draw("ScrollView", "", view);
-        Rect s = GUI.ToScreen(view);
-        Clips.Add(GUI.Clip);
-        float x0 = Math.Max(GUI.Clip.xMin, s.xMin), y0 = Math.Max(GUI.Clip.yMin, s.yMin);
-        GUI.Clip = new Rect(x0, y0, Math.Max(0f, Math.Min(GUI.Clip.xMax, s.xMax) - x0), Math.Max(0f, Math.Min(GUI.Clip.yMax, s.yMax) - y0));
-        Groups.Add(new Group { X = view.x, Y = view.y - position.y, Width = w - 12f, Seq = seq, Scroll = true });
-        return position;
+        float w = g.FixedW > 0f ? g.FixedW : g.ContentW;
+        Next(w, g.ContentH);
     }
 
     public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) =>
@@ -482,15 +418,14 @@ public static class GUILayout
 
     public static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
     {
-        r.width = Opt(options, true, r.width);
-        r.height = Opt(options, false, r.height);
-        return GUI.DoWindow(id, r, func, content.Shown, style ?? GUI.skin.window, true);
+        r.width = Opt(options, r.width);
+        return GUI.DoWindow(id, r, func, content.text, style ?? GUI.skin.window);
     }
 
     // A window's contents: a vertical group inside its padding, in window coordinates.
     internal static void BeginWindow(RectOffset padding, float width)
     {
-        Groups.Add(new Group { X = padding.left, Y = padding.top, Width = Math.Max(0f, width), Seq = s_seq++, Scroll = true });
+        Groups.Add(new Group { X = padding.left, Y = padding.top, Width = Math.Max(0f, width), Scroll = true });
     }
 
     internal static Vector2 EndWindow()
