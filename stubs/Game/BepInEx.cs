@@ -37,7 +37,7 @@ namespace BepInEx
         {
             BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (meta == null) throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin]");
-            Logger = new ManualLogSource(meta.Name);
+            Logger = new ManualLogSource();
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
     }
@@ -54,8 +54,6 @@ namespace BepInEx.Logging
     {
         // Where every source's lines go: the host's "log:" lines.
         internal static Action<string> Sink = s => { };
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void LogInfo(object data) { Sink(data + ""); }
         public void LogWarning(object data) { Sink("warning: " + data); }
     }

@@ -45,7 +45,6 @@ public class ZNet : MonoBehaviour
         public string m_name;
         public ZDOID m_characterID;
         public UserInfo m_userInfo;
-        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -62,8 +61,7 @@ public class ZNet : MonoBehaviour
             {
                 m_name = p.Name,
                 m_characterID = new ZDOID(p.Peer, 1),
-                m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) },
-                m_position = new Vector3(p.X, p.Y, p.Z)
+                m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) }
             });
         return list;
     }

@@ -221,7 +221,7 @@ public class Minimap : MonoBehaviour
     public bool m_dragView;
     public float m_minZoom = 0.01f, m_maxZoom = 1f;
     public GameObject m_smallRoot, m_largeRoot, m_sharedMapHint;
-    public RawImage m_mapImageSmall, m_mapImageLarge;
+    public RawImage m_mapImageLarge;
     public Sprite[] m_icons = new Sprite[0];
     public List<PinData> m_pins = new List<PinData>();
     internal PinData m_namePin;

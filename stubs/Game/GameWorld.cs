@@ -44,7 +44,7 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public bool IsDead() => m_health <= 0f;
-    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this));
+    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan());
 
     internal void Hurt(float amount) { m_health = Mathf.Clamp(m_health - amount, 0f, m_maxHealth); }
 }
@@ -53,7 +53,7 @@ public class Humanoid : Character
 {
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
-    internal readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    internal readonly Inventory m_inventory = new Inventory(8, 4);
 
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
@@ -137,11 +137,10 @@ public class PlayerController : MonoBehaviour
 
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
 
     public List<ItemDrop.ItemData> Items() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -266,7 +265,6 @@ public class ItemDrop : MonoBehaviour
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public Sprite m_icon;
     public float m_ttl;
     internal float m_time;
@@ -289,10 +287,7 @@ public class StatusEffect : ScriptableObject
 
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character) { m_character = character; }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 

@@ -141,7 +141,7 @@ internal static class Build
         foreach (string row in effects)
         {
             string[] f = row.Split('\t');
-            ObjectDB.instance.m_effects.Add(new StatusEffect { name = f[0], m_name = f[1], m_icon = Icon(f[0]) });
+            ObjectDB.instance.m_effects.Add(new StatusEffect { name = f[0], m_icon = Icon(f[0]) });
             Localization.instance.m_words[f[1].TrimStart('$')] = f[2];
         }
     }
@@ -151,7 +151,7 @@ internal static class Build
         Minimap map = Fill(gui, "Map", 0f).gameObject.AddComponent<Minimap>();
         RectTransform small = Rect(map.transform, "SmallMap", Vector2.one, Vector2.one, -20f, -20f, 220f, 220f);
         map.m_smallRoot = small.gameObject;
-        map.m_mapImageSmall = small.gameObject.AddComponent<RawImage>();
+        small.gameObject.AddComponent<RawImage>();
         RectTransform large = Fill(map.transform, "LargeMap", 0f);
         map.m_largeRoot = large.gameObject;
         map.m_mapImageLarge = Fill(large, "MapImage", 0f).gameObject.AddComponent<RawImage>();
@@ -203,7 +203,7 @@ internal static class Build
         input.anchorMax = new Vector2(1f, 0f);
         Image(input, null, new Color(0f, 0f, 0f, 0.6f), true);
         chat.m_input = input.gameObject.AddComponent<TMP_InputField>();
-        chat.m_input.textComponent = Text(Fill(input, "Text", 4f), "", 18f);
+        Text(Fill(input, "Text", 4f), "", 18f);
         chat.SetFocus(false);
         ZRoutedRpc.instance.Register<ZPackage>(Chat.Rpc, chat.Receive);
         Chat.instance = chat;

@@ -22,7 +22,6 @@ public sealed class Event
     public int button;
     public KeyCode keyCode;
     public char character;
-    public bool shift, control;
     // Screen pixels, y from the top.
     internal Vector2 m_screenMouse;
 
@@ -68,7 +67,6 @@ public sealed class GUIStyle
     public TextAnchor alignment;
     public bool wordWrap;
     public float fixedWidth, fixedHeight;
-    public string name = "";
 
     public GUIStyle() { }
 
@@ -100,7 +98,7 @@ public sealed class GUIStyle
 public sealed class GUISkin : ScriptableObject
 {
     public Font font;
-    public GUIStyle box, button, label, textField, toggle, window, scrollView, verticalScrollbar, verticalScrollbarThumb;
+    public GUIStyle box, button, label, textField, window, scrollView, verticalScrollbar, verticalScrollbarThumb;
 
     internal override Object Copy()
     {
@@ -116,18 +114,17 @@ public sealed class GUISkin : ScriptableObject
         Texture2D grey = Solid(new Color(0.25f, 0.25f, 0.25f, 0.9f), "builtin-grey");
         Texture2D dark = Solid(new Color(0.1f, 0.1f, 0.1f, 0.9f), "builtin-dark");
         Color text = new Color(0.9f, 0.9f, 0.9f, 1f);
-        GUIStyle Make(string n, Texture2D bg, RectOffset pad) =>
-            new GUIStyle { name = n, normal = new GUIStyleState { background = bg, textColor = text }, padding = pad, margin = new RectOffset(4, 4, 2, 2), border = new RectOffset(4, 4, 4, 4) };
+        GUIStyle Make(Texture2D bg, RectOffset pad) =>
+            new GUIStyle { normal = new GUIStyleState { background = bg, textColor = text }, padding = pad, margin = new RectOffset(4, 4, 2, 2), border = new RectOffset(4, 4, 4, 4) };
         GUISkin s = new GUISkin { name = "BuiltIn Skin" };
-        s.box = Make("box", grey, new RectOffset(4, 4, 4, 4));
-        s.button = Make("button", grey, new RectOffset(6, 6, 3, 3));
-        s.label = Make("label", null, new RectOffset(2, 2, 1, 1));
-        s.textField = Make("textfield", dark, new RectOffset(3, 3, 3, 3));
-        s.toggle = Make("toggle", null, new RectOffset(16, 0, 3, 3));
-        s.window = Make("window", grey, new RectOffset(8, 8, 20, 8));
-        s.scrollView = Make("scrollview", null, new RectOffset());
-        s.verticalScrollbar = Make("verticalscrollbar", dark, new RectOffset());
-        s.verticalScrollbarThumb = Make("verticalscrollbarthumb", grey, new RectOffset());
+        s.box = Make(grey, new RectOffset(4, 4, 4, 4));
+        s.button = Make(grey, new RectOffset(6, 6, 3, 3));
+        s.label = Make(null, new RectOffset(2, 2, 1, 1));
+        s.textField = Make(dark, new RectOffset(3, 3, 3, 3));
+        s.window = Make(grey, new RectOffset(8, 8, 20, 8));
+        s.scrollView = Make(null, new RectOffset());
+        s.verticalScrollbar = Make(dark, new RectOffset());
+        s.verticalScrollbarThumb = Make(grey, new RectOffset());
         return s;
     }
 

@@ -112,13 +112,11 @@ internal static class Devices
     }
 
     private static Event Mouse(EventType t, int button, Vector2 delta) =>
-        new Event { type = t, button = button, delta = delta, m_screenMouse = Input.Mouse, shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) };
+        new Event { type = t, button = button, delta = delta, m_screenMouse = Input.Mouse };
 
     private static Event Key(KeyCode k, char c) => new Event
     {
-        type = EventType.KeyDown, keyCode = k, character = c, m_screenMouse = Input.Mouse,
-        shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
-        control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
+        type = EventType.KeyDown, keyCode = k, character = c, m_screenMouse = Input.Mouse
     };
 
     private static char KeyChar(KeyCode k)

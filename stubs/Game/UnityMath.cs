@@ -153,8 +153,7 @@ public struct Rect
 
 public struct Bounds
 {
-    public Vector3 center, size;
-    public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
+    public Bounds(Vector3 center, Vector3 size) { }
 }
 
 public struct Matrix4x4

@@ -69,8 +69,6 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public int depth;
-        public Vector2 screenPosition;
     }
 
     public class EventSystem : MonoBehaviour
@@ -95,7 +93,7 @@ namespace UnityEngine.EventSystems
             {
                 Graphic g = all[i];
                 if (!g.raycastTarget || g.color.a <= 0f || !g.rectTransform.ScreenRect().Contains(eventData.position)) continue;
-                raycastResults.Add(new RaycastResult { gameObject = g.gameObject, depth = i, screenPosition = eventData.position });
+                raycastResults.Add(new RaycastResult { gameObject = g.gameObject });
             }
         }
 
@@ -124,10 +122,8 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Font sourceFontFile { get; private set; }
-
         public static TMP_FontAsset CreateFontAsset(Font font) =>
-            new TMP_FontAsset { sourceFontFile = font, name = font.name + " SDF" };
+            new TMP_FontAsset { name = font.name + " SDF" };
     }
 
     public class TMP_Text : MaskableGraphic
@@ -145,6 +141,5 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public string text = "";
-        public TMP_Text textComponent;
     }
 }

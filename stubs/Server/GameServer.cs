@@ -21,7 +21,6 @@ public sealed class ServerPlayer
 public sealed class RoutedCall
 {
     public long Sender;
-    public long Target;
     public string Method = "";
     public byte[] Data = new byte[0];
 }
@@ -103,7 +102,7 @@ public static class GameServer
             foreach (ServerPlayer p in Players)
             {
                 if (target == 0 ? p.Peer == sender : p.Peer != target) continue;
-                Queues[p.Peer].Add(new RoutedCall { Sender = sender, Target = p.Peer, Method = method, Data = (byte[])data.Clone() });
+                Queues[p.Peer].Add(new RoutedCall { Sender = sender, Method = method, Data = (byte[])data.Clone() });
             }
         }
     }

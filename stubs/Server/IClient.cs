@@ -1,7 +1,5 @@
 // Stand-in plumbing: the interface through which the host drives one player's game, which lives
 // in that player's own load context.
-using System;
-
 namespace Server;
 
 public interface IClient
@@ -11,9 +9,6 @@ public interface IClient
 
     // Runs one per-player verb (see the host's commands) and returns what it prints.
     string Do(string verb, string[] args);
-
-    // Receives "message: ...", "chat: ..." and "log: ..." lines as they happen.
-    Action<string> Print { set; }
 
     // Leaves the server; the client runs no more frames.
     void Quit();
