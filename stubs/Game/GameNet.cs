@@ -12,9 +12,7 @@ using UnityEngine;
 public struct ZDOID
 {
     public long UserID;
-    public uint ID;
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public override string ToString() => UserID + ":" + ID;
+    public ZDOID(long userID) { UserID = userID; }
 }
 
 // "Steam_76561198000000001" is the platform "Steam" and the user "76561198000000001".
@@ -60,7 +58,7 @@ public class ZNet : MonoBehaviour
             list.Add(new PlayerInfo
             {
                 m_name = p.Name,
-                m_characterID = new ZDOID(p.Peer, 1),
+                m_characterID = new ZDOID(p.Peer),
                 m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) }
             });
         return list;

@@ -252,7 +252,7 @@ internal static class Build
         go.transform.position = pos;
         Player p = go.AddComponent<Player>();
         p.m_name = name;
-        p.m_zdoid = new ZDOID(peer, 1);
+        p.m_zdoid = new ZDOID(peer);
         GameObject visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         GameObject body = new GameObject("Body");

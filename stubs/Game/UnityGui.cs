@@ -156,7 +156,7 @@ public static class GUI
     public static bool enabled = true;
     public static Matrix4x4 matrix = Matrix4x4.identity;
 
-    // Window and scroll offsets (before the matrix) and the clip rect (screen pixels).
+    // Window offsets (before the matrix) and the clip rect (screen pixels).
     internal static Vector2 Offset;
     internal static Rect Clip = new Rect(0f, 0f, Screen.width, Screen.height);
     internal static readonly List<Drawn> Record = new List<Drawn>();
