@@ -1,4 +1,4 @@
-// Stand-in for Unity's IMGUI (UnityEngine: GUI, GUILayout, Event, GUIStyle, GUISkin, GUIContent):
+// Stand-in for Unity's IMGUI (UnityEngine: GUI, GUILayout, Event, GUIStyle, GUISkin):
 // controls run against Event.current like Unity's. In the Repaint event each control drawn is
 // recorded (kind, text, rect in screen pixels after GUI.matrix, enabled, colour): that record is
 // what the host calls the screen. Buttons fire on the MouseUp inside their rect while enabled,
@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine;
 
-public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12 }
+public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, ScrollWheel = 6, Repaint = 7, Used = 12 }
 public enum FontStyle { Bold = 1 }
 public enum TextAnchor { MiddleCenter = 4 }
 
@@ -27,7 +27,7 @@ public sealed class Event
 
     public void Use()
     {
-        if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used;
+        if (type != EventType.Repaint) type = EventType.Used;
     }
 }
 
@@ -46,12 +46,6 @@ public sealed class GUIStyleState
     public Texture2D background;
     public Color textColor = Color.black;
     internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
-}
-
-public sealed class GUIContent
-{
-    public string text = "";
-    public GUIContent(string text) { this.text = text ?? ""; }
 }
 
 public sealed class GUIStyle
@@ -85,9 +79,9 @@ public sealed class GUIStyle
     internal static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "");
 
     // Width from the longest line's length, height from the number of lines.
-    public Vector2 CalcSize(GUIContent content)
+    internal Vector2 CalcSize(string text)
     {
-        string[] lines = Plain(content.text).Split('\n');
+        string[] lines = Plain(text).Split('\n');
         int longest = 0;
         foreach (string l in lines) longest = Math.Max(longest, l.Length);
         float w = longest * CharWidth + padding.horizontal;
@@ -231,17 +225,14 @@ public static class GUI
     }
 
     public static void Label(Rect r, string text, GUIStyle style) { Draw("Label", text, r); }
-    public static void Label(Rect r, GUIContent content, GUIStyle style) { Draw("Label", content.text, r); }
-    public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
 
-    public static bool Button(Rect r, GUIContent content, GUIStyle style)
+    public static bool Button(Rect r, string text)
     {
-        Draw("Button", content.text, r);
+        Draw("Button", text, r);
         return Clicked(r);
     }
 
-
-    public static string TextField(Rect r, string text, int maxLength, GUIStyle style)
+    public static string TextField(Rect r, string text)
     {
         text = text ?? "";
         int id = ++s_nextId;
@@ -255,7 +246,7 @@ public static class GUI
         else if (e != null && e.type == EventType.KeyDown && s_focus == id && enabled)
         {
             if (e.keyCode == KeyCode.Backspace) { if (text.Length > 0) text = text.Substring(0, text.Length - 1); e.Use(); }
-            else if (e.character >= ' ' && (maxLength < 0 || text.Length < maxLength)) { text += e.character; e.Use(); }
+            else if (e.character >= ' ') { text += e.character; e.Use(); }
         }
         Draw(s_focus == id ? "TextField focused" : "TextField", text, r);
         return text;
@@ -263,7 +254,6 @@ public static class GUI
 
     public static void DrawTexture(Rect r, Texture image) { Draw("Texture", image != null ? image.name : "", r); }
     public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { Draw("Texture", image != null ? image.name : "", r); }
-
 
     // The whole window drags with the mouse, for a press that no control inside took.
     public static void DragWindow() { s_dragAllowed = true; }
@@ -275,7 +265,7 @@ public static class GUI
         bool outerDrag = s_dragAllowed;
         s_dragAllowed = false;
         Offset += r.position;
-        GUILayout.BeginWindow(style.padding, r.width - style.padding.horizontal);
+        GUILayout.BeginWindow(style.padding);
         try { func(id); }
         finally
         {
@@ -309,11 +299,10 @@ public static class GUILayout
     private sealed class Group
     {
         public bool Horizontal;
-        public float X, Y, Width;   // Width 0: not fixed
+        public float X, Y;
         public float Cursor, ContentW, ContentH;
         public bool Any;
         public bool Scroll;
-        public float FixedW;
     }
 
     private static readonly List<Group> Groups = new List<Group>();
@@ -321,7 +310,7 @@ public static class GUILayout
     internal static void ResetCall()
     {
         Groups.Clear();
-        Groups.Add(new Group { Width = Screen.width });
+        Groups.Add(new Group());
     }
 
     private static Group Top => Groups[Groups.Count - 1];
@@ -357,9 +346,9 @@ public static class GUILayout
         return r;
     }
 
-    private static Rect Place(GUIContent content, GUIStyle style, GUILayoutOption[] options, float minWidth)
+    private static Rect Place(string text, GUIStyle style, GUILayoutOption[] options, float minWidth)
     {
-        Vector2 size = style.CalcSize(content);
+        Vector2 size = style.CalcSize(text);
         float w = Opt(options, style.fixedWidth > 0f ? style.fixedWidth : Math.Max(minWidth, size.x));
         float h = style.fixedHeight > 0f ? style.fixedHeight : size.y;
         return Next(w, h);
@@ -367,17 +356,14 @@ public static class GUILayout
 
     public static GUILayoutOption Width(float w) => new GUILayoutOption(w);
 
-    public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
-    public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
-    public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { GUI.Label(Place(content, style, options, 0f), content, style); }
+    public static void Label(string text, params GUILayoutOption[] options) { GUI.Label(Place(text, GUI.skin.label, options, 0f), text, GUI.skin.label); }
+    public static void Label(string text, GUIStyle style) { GUI.Label(Place(text, style, null, 0f), text, style); }
 
-    public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
-    public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(Place(content, style, options, 0f), content, style);
+    public static bool Button(string text) => GUI.Button(Place(text, GUI.skin.button, null, 0f), text);
 
     // An empty field is still wide enough to click.
-    public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
-    private static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
-        GUI.TextField(Place(new GUIContent(text), style, options, 120f), text, maxLength, style);
+    public static string TextField(string text, params GUILayoutOption[] options) =>
+        GUI.TextField(Place(text, GUI.skin.textField, options, 120f), text);
 
     public static void Space(float pixels)
     {
@@ -386,19 +372,16 @@ public static class GUILayout
         if (g.Horizontal) g.ContentW = g.Cursor; else g.ContentH = g.Cursor;
     }
 
-    public static void BeginHorizontal(params GUILayoutOption[] options) => Begin(options);
+    public static void BeginHorizontal() => Begin();
     public static void EndHorizontal() => End();
 
-    private static void Begin(GUILayoutOption[] options)
+    private static void Begin()
     {
         Group parent = Top;
-        float w = Opt(options, 0f);
-        // A group stretches across a vertical parent of known width.
-        float width = w > 0f ? w : parent.Horizontal ? 0f : parent.Width;
         float gap = parent.Any ? Spacing : 0f;
         float x = parent.Horizontal ? parent.X + parent.Cursor + gap : parent.X;
         float y = parent.Horizontal ? parent.Y : parent.Y + parent.Cursor + gap;
-        Groups.Add(new Group { Horizontal = true, X = x, Y = y, Width = width > 0f ? width : 0f, FixedW = w });
+        Groups.Add(new Group { Horizontal = true, X = x, Y = y });
     }
 
     private static void End()
@@ -406,23 +389,16 @@ public static class GUILayout
         if (Groups.Count < 2) throw new InvalidOperationException("GUILayout: End without Begin");
         Group g = Top;
         Groups.RemoveAt(Groups.Count - 1);
-        float w = g.FixedW > 0f ? g.FixedW : g.ContentW;
-        Next(w, g.ContentH);
+        Next(g.ContentW, g.ContentH);
     }
 
-    public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) =>
-        Window(id, r, func, new GUIContent(text), style, options);
-
-    public static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-    {
-        r.width = Opt(options, r.width);
-        return GUI.DoWindow(id, r, func, content.text, style ?? GUI.skin.window);
-    }
+    public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style) =>
+        GUI.DoWindow(id, r, func, text, style ?? GUI.skin.window);
 
     // A window's contents: a vertical group inside its padding, in window coordinates.
-    internal static void BeginWindow(RectOffset padding, float width)
+    internal static void BeginWindow(RectOffset padding)
     {
-        Groups.Add(new Group { X = padding.left, Y = padding.top, Width = Math.Max(0f, width), Scroll = true });
+        Groups.Add(new Group { X = padding.left, Y = padding.top, Scroll = true });
     }
 
     internal static Vector2 EndWindow()
