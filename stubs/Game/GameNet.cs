@@ -12,9 +12,7 @@ using UnityEngine;
 public struct ZDOID
 {
     public long UserID;
-    public uint ID;
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public override string ToString() => UserID + ":" + ID;
+    public ZDOID(long userID) { UserID = userID; }
 }
 
 // "Steam_76561198000000001" is the platform "Steam" and the user "76561198000000001".
@@ -45,7 +43,6 @@ public class ZNet : MonoBehaviour
         public string m_name;
         public ZDOID m_characterID;
         public UserInfo m_userInfo;
-        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -61,9 +58,8 @@ public class ZNet : MonoBehaviour
             list.Add(new PlayerInfo
             {
                 m_name = p.Name,
-                m_characterID = new ZDOID(p.Peer, 1),
-                m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) },
-                m_position = new Vector3(p.X, p.Y, p.Z)
+                m_characterID = new ZDOID(p.Peer),
+                m_userInfo = new UserInfo { m_id = new PlatformId(p.PlatformId) }
             });
         return list;
     }
@@ -119,8 +115,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public void SetPos(int pos) { m_stream.Position = pos; }
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() => (int)m_stream.Length;
 
     public void Write(int v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }

@@ -44,7 +44,7 @@ public class Character : MonoBehaviour
     public float GetHealth() => m_health;
     public float GetMaxHealth() => m_maxHealth;
     public bool IsDead() => m_health <= 0f;
-    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this));
+    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan());
 
     internal void Hurt(float amount) { m_health = Mathf.Clamp(m_health - amount, 0f, m_maxHealth); }
 }
@@ -53,7 +53,7 @@ public class Humanoid : Character
 {
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
-    internal readonly Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    internal readonly Inventory m_inventory = new Inventory(8, 4);
 
     public Inventory GetInventory() => m_inventory;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_rightItem || item == m_leftItem);
@@ -97,7 +97,7 @@ public class Player : Humanoid
     public float GetMaxEitr() => m_maxEitr;
     public Character GetHoverCreature() => m_hovering;
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg, int amount, Sprite icon)
     {
         if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.Show(type, msg, amount, icon);
     }
@@ -137,11 +137,10 @@ public class PlayerController : MonoBehaviour
 
 public class Inventory
 {
-    public string m_name;
     public int m_width, m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, int width, int height) { m_name = name; m_width = width; m_height = height; }
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
 
     public List<ItemDrop.ItemData> Items() => m_inventory;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
@@ -165,9 +164,8 @@ public class Inventory
 
     private int EmptySlots() => m_width * m_height - m_inventory.Count;
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
+    public bool CanAddItem(ItemDrop.ItemData item, int stack)
     {
-        if (stack < 0) stack = item.m_stack;
         int room = EmptySlots() * item.m_shared.m_maxStack;
         foreach (ItemDrop.ItemData it in m_inventory)
             if (Stacks(it, item)) room += it.m_shared.m_maxStack - it.m_stack;
@@ -215,7 +213,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum Kind { None, Material, Weapon, Shield }
+        public enum Kind { Material, Weapon, Shield }
 
         public class SharedData
         {
@@ -267,7 +265,6 @@ public class ItemDrop : MonoBehaviour
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
     public Sprite m_icon;
     public float m_ttl;
     internal float m_time;
@@ -290,10 +287,7 @@ public class StatusEffect : ScriptableObject
 
 public class SEMan
 {
-    private readonly Character m_character;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character) { m_character = character; }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 

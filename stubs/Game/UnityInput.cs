@@ -26,8 +26,6 @@ public static class Input
 
     public static bool GetKey(KeyCode k) => Held.Contains(k);
     public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
-    public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
-    public static bool GetMouseButton(int b) => Held.Contains(KeyCode.Mouse0 + b);
     public static bool GetMouseButtonDown(int b) => Down.Contains(KeyCode.Mouse0 + b);
     public static bool GetMouseButtonUp(int b) => Up.Contains(KeyCode.Mouse0 + b);
     public static Vector3 mousePosition => new Vector3(Mouse.x, Screen.height - Mouse.y, 0f);
@@ -114,13 +112,11 @@ internal static class Devices
     }
 
     private static Event Mouse(EventType t, int button, Vector2 delta) =>
-        new Event { type = t, button = button, delta = delta, m_screenMouse = Input.Mouse, shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) };
+        new Event { type = t, button = button, delta = delta, m_screenMouse = Input.Mouse };
 
     private static Event Key(KeyCode k, char c) => new Event
     {
-        type = EventType.KeyDown, keyCode = k, character = c, m_screenMouse = Input.Mouse,
-        shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift),
-        control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl)
+        type = EventType.KeyDown, keyCode = k, character = c, m_screenMouse = Input.Mouse
     };
 
     private static char KeyChar(KeyCode k)

@@ -16,8 +16,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_calls.Add(call); }
-        public void RemoveListener(UnityAction call) { m_calls.Remove(call); }
-        public void RemoveAllListeners() { m_calls.Clear(); }
         public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
     }
 }
@@ -40,10 +38,7 @@ namespace UnityEngine.UI
         public bool preserveAspect;
     }
 
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture;
-    }
+    public class RawImage : MaskableGraphic { }
 
     public class Selectable : MonoBehaviour
     {
@@ -74,8 +69,6 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject;
-        public int depth;
-        public Vector2 screenPosition;
     }
 
     public class EventSystem : MonoBehaviour
@@ -100,7 +93,7 @@ namespace UnityEngine.EventSystems
             {
                 Graphic g = all[i];
                 if (!g.raycastTarget || g.color.a <= 0f || !g.rectTransform.ScreenRect().Contains(eventData.position)) continue;
-                raycastResults.Add(new RaycastResult { gameObject = g.gameObject, depth = i, screenPosition = eventData.position });
+                raycastResults.Add(new RaycastResult { gameObject = g.gameObject });
             }
         }
 
@@ -123,16 +116,14 @@ namespace UnityEngine.EventSystems
 namespace TMPro
 {
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight, Midline, Baseline }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum FontStyles { Bold = 1 }
+    public enum TextAlignmentOptions { TopLeft, Center = 4 }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Font sourceFontFile { get; private set; }
-
         public static TMP_FontAsset CreateFontAsset(Font font) =>
-            new TMP_FontAsset { sourceFontFile = font, name = font.name + " SDF" };
+            new TMP_FontAsset { name = font.name + " SDF" };
     }
 
     public class TMP_Text : MaskableGraphic
@@ -150,6 +141,5 @@ namespace TMPro
     public class TMP_InputField : Selectable
     {
         public string text = "";
-        public TMP_Text textComponent;
     }
 }
