@@ -15,11 +15,7 @@ public class FindAllyTests
     {
         w.Join("Bob");
         w.Wait(1.5);
-        w.Do("Alice", "look", "Bob");
-        w.Do("Alice", "press", "J");
-        w.Wait(1);
-        w.Do("Bob", "press", "Y");
-        w.Wait(3);
+        UiTests.Invite(w, "Alice", "Bob");
         w.Do("Bob", "move", "300", "400");
         w.Wait(0.5);
     }

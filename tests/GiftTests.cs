@@ -16,11 +16,7 @@ public class GiftTests
         {
             w.Do(names[i], "move", i == 2 ? "-3" : "0", i == 1 ? "3" : i == 3 ? "-3" : "0");
             w.Wait(0.1);
-            Assert.Equal("looking at " + names[i], w.Do(names[0], "look", names[i]));
-            w.Do(names[0], "press", "J");
-            w.Wait(1);
-            w.Do(names[i], "press", "Y");
-            w.Wait(3);
+            UiTests.Invite(w, names[0], names[i]);
         }
         return w;
     }

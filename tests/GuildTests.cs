@@ -19,15 +19,7 @@ public class GuildTests
             w.Do(others[i], "move", spots[i]);
         }
         w.Wait(1.5);
-        foreach (string n in others)
-        {
-            w.Do("Alice", "look", n);
-            w.Do("Alice", "press", "J");
-            w.Wait(0.3);
-            w.Do(n, "press", "Y");
-            w.Wait(1.5);
-            Assert.Contains("message: You joined Alice's guild", w.Lines(n));
-        }
+        foreach (string n in others) UiTests.Invite(w, "Alice", n);
         return w;
     }
 

@@ -28,6 +28,17 @@ public class UiTests
         return w;
     }
 
+    // The inviter looks at the other player, presses J, and the other accepts with Y.
+    internal static void Invite(World w, string from, string to)
+    {
+        Assert.Equal("looking at " + to, w.Do(from, "look", to));
+        w.Do(from, "press", "J");
+        w.Wait(0.5);
+        w.Do(to, "press", "Y");
+        w.Wait(2.5);
+        Assert.Contains("message: You joined " + from + "'s guild", w.Lines(to));
+    }
+
     // The screen rect of the first control of that kind whose text starts with the given text.
     internal static float[] Find(World w, string name, string kind, string text)
     {
