@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Host;
+using Server;
 using Xunit;
 
 namespace Warband.Tests;
@@ -11,17 +12,21 @@ public class ChatTests
     private const string Line = "chat: <color=#8CD9FF>[Guild]</color> <color=#";
     private const string Orange = "chat: <color=#ffcc66>";
 
-    // Alice (first account) and the second account to join are a guild; whoever joins third is not.
-    private static void InGuild(World world, string name)
+    // Alice and the player named bob (listed as Bob) are a guild and both hold its file; others are not.
+    private static void InGuild(World world, string bob)
     {
-        string own = Path.Combine(world.ConfigFolder(name), "Warband");
-        Directory.CreateDirectory(own);
-        File.WriteAllLines(Path.Combine(own, "guild.txt"), new[]
+        string alice = GameServer.PlatformId("Alice");
+        foreach (string name in new[] { "Alice", bob })
         {
-            "guild\tg1\tIron Wolves\t1",
-            "m\tSteam_76561198000000001\tAlice\t2\t0\t1\tSteam_76561198000000001\t1",
-            "m\tSteam_76561198000000002\tBob\t0\t0\t2\tSteam_76561198000000001\t2",
-        });
+            string own = Path.Combine(world.ConfigFolder(name), "Warband");
+            Directory.CreateDirectory(own);
+            File.WriteAllLines(Path.Combine(own, "guild.txt"), new[]
+            {
+                "guild\tg1\tIron Wolves\t1",
+                "m\t" + alice + "\tAlice\t2\t0\t1\t" + alice + "\t1",
+                "m\t" + GameServer.PlatformId(bob) + "\tBob\t0\t0\t2\t" + alice + "\t2",
+            });
+        }
     }
 
     private static string[] Said(string text) => text.Split(' ');
@@ -39,7 +44,6 @@ public class ChatTests
     {
         using (World world = new World())
         {
-            InGuild(world, "Alice");
             InGuild(world, "<u>Bob");
             world.Join("Alice");
             world.Wait(1.5);
@@ -78,7 +82,6 @@ public class ChatTests
     {
         using (World world = new World())
         {
-            InGuild(world, "Alice");
             InGuild(world, "Bob");
             world.Join("Alice");
             world.Join("Bob");

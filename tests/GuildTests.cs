@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Host;
@@ -8,9 +9,10 @@ namespace Warband.Tests;
 public class GuildTests
 {
     // Alice founds a guild and invites the others by looking at them and pressing the keys.
-    private static World Form(params string[] others)
+    private static World Form(params string[] others) => Form(new World(), others);
+
+    private static World Form(World w, params string[] others)
     {
-        World w = new World();
         w.Join("Alice");
         string[][] spots = { new[] { "3", "0" }, new[] { "0", "3" } };
         for (int i = 0; i < others.Length; i++)
@@ -32,21 +34,26 @@ public class GuildTests
         return w.Do(name, "screen");
     }
 
-    // Job: the guild survives a restart. Both quit and join again under the same names: each loads
-    // the guild, both files agree, and after the handshake each sees the other online.
+    // Job: the guild survives a restart. The world stops and a new one starts on the same folder,
+    // Bob joining first this time: each loads the guild, both files agree, after the handshake
+    // each sees the other online, and Alice still leads it.
     [Fact]
     public void TheGuildSurvivesARestart()
     {
-        using World w = Form("Bob");
-        w.Quit("Alice");
-        w.Quit("Bob");
-        w.Join("Alice");
-        w.Join("Bob");
-        w.Wait(3);
-        Assert.Contains("log: Guild loaded: Alice's guild (2 members)", w.Lines("Bob"));
-        Assert.Equal(File.ReadAllText(GuildFile(w, "Alice")), File.ReadAllText(GuildFile(w, "Bob")));
-        Assert.Contains("message: Bob is online", w.Lines("Alice"));
-        Assert.Contains("message: Alice is online", w.Lines("Bob"));
+        string root = Path.Combine(Path.GetTempPath(), "warband-restart-" + Guid.NewGuid().ToString("N"));
+        Form(new World(root), "Bob").Dispose();
+        using (World w = new World(root))
+        {
+            w.Join("Bob");
+            w.Join("Alice");
+            w.Wait(3);
+            Assert.Contains("log: Guild loaded: Alice's guild (2 members)", w.Lines("Bob"));
+            Assert.Equal(File.ReadAllText(GuildFile(w, "Alice")), File.ReadAllText(GuildFile(w, "Bob")));
+            Assert.Contains("message: Bob is online", w.Lines("Alice"));
+            Assert.Contains("message: Alice is online", w.Lines("Bob"));
+            Assert.Contains("\"Alice - Leader  (you)\"", Panel(w, "Alice"));
+        }
+        Directory.Delete(root, true);
     }
 
     // Job: members come and go. Bob quits: he is not reported at once, then "went offline" and is

@@ -1,5 +1,6 @@
 using System.IO;
 using Host;
+using Server;
 using Xunit;
 
 namespace Warband.Tests;
@@ -18,8 +19,8 @@ public class LoadTests
             File.WriteAllLines(Path.Combine(own, "guild.txt"), new[]
             {
                 "guild\tg1\tIron Wolves\t1",
-                "m\tSteam_76561198000000001\tAlice\t2\t0\t1\tSteam_76561198000000001\t1",
-                "m\tSteam_76561198000000002\tBob\t0\t0\t2\tSteam_76561198000000001\t2",
+                "m\t" + GameServer.PlatformId("Alice") + "\tAlice\t2\t0\t1\t" + GameServer.PlatformId("Alice") + "\t1",
+                "m\t" + GameServer.PlatformId("Bob") + "\tBob\t0\t0\t2\t" + GameServer.PlatformId("Alice") + "\t2",
             });
             // A friend known by name only gets their platform id once they are seen online.
             File.WriteAllLines(Path.Combine(own, "friends.txt"), new[] { "# friends", "Bob" });
@@ -38,7 +39,7 @@ public class LoadTests
             Assert.Contains("## Opens the guild panel", cfg);
             Assert.Contains("PanelKey = LeftShift + P", cfg);
             Assert.Contains("SendItemRange = 30", cfg);
-            Assert.Contains("Steam_76561198000000002\tBob", File.ReadAllText(Path.Combine(own, "friends.txt")));
+            Assert.Contains(GameServer.PlatformId("Bob") + "\tBob", File.ReadAllText(Path.Combine(own, "friends.txt")));
             Assert.Contains("PlayerController.TakeInput", world.Patched("Alice"));
         }
     }

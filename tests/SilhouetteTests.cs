@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Host;
+using Server;
 using Xunit;
 
 namespace Warband.Tests;
@@ -18,8 +19,8 @@ public class SilhouetteTests
         File.WriteAllLines(Path.Combine(folder, "Warband", "guild.txt"), new[]
         {
             "guild\tg1\tIron Wolves\t1",
-            "m\tSteam_76561198000000001\tAlice\t2\t0\t1\tSteam_76561198000000001\t1",
-            "m\tSteam_76561198000000002\tBob\t0\t0\t2\tSteam_76561198000000001\t2",
+            "m\t" + GameServer.PlatformId("Alice") + "\tAlice\t2\t0\t1\t" + GameServer.PlatformId("Alice") + "\t1",
+            "m\t" + GameServer.PlatformId("Bob") + "\tBob\t0\t0\t2\t" + GameServer.PlatformId("Alice") + "\t2",
         });
     }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Host;
+using Server;
 using Xunit;
 
 namespace Warband.Tests;
@@ -10,14 +11,13 @@ namespace Warband.Tests;
 // The guild panel, the keys, the invite prompt and the ally HUD, driven as a player would.
 public class UiTests
 {
-    // A world whose players all hold the same guild file, led by the first; they join in order,
-    // so the server gives them platform ids ...001, ...002 and so on.
+    // A world whose players all hold the same guild file, led by the first; they join in order.
     internal static World InGuild(params string[] names)
     {
         World w = new World();
         string file = "guild\tg1\tIron Wolves\t1\n";
         for (int i = 0; i < names.Length; i++)
-            file += "m\tSteam_7656119800000000" + (i + 1) + "\t" + names[i] + "\t" + (i == 0 ? 2 : 0) + "\t0\t1\tSteam_76561198000000001\t" + (i + 1) + "\n";
+            file += "m\t" + GameServer.PlatformId(names[i]) + "\t" + names[i] + "\t" + (i == 0 ? 2 : 0) + "\t0\t1\t" + GameServer.PlatformId(names[0]) + "\t" + (i + 1) + "\n";
         foreach (string n in names)
         {
             Directory.CreateDirectory(Path.Combine(w.ConfigFolder(n), "Warband"));
@@ -123,7 +123,7 @@ public class UiTests
         string friends = Path.Combine(w.ConfigFolder("Alice"), "Warband", "friends.txt");
         w.Do("Alice", "click", "Add friend");
         w.Wait(0.2);
-        Assert.Contains("Steam_76561198000000002\tBob", File.ReadAllText(friends));
+        Assert.Contains(GameServer.PlatformId("Bob") + "\tBob", File.ReadAllText(friends));
         Assert.NotNull(Find(w, "Alice", "Label", "Bob  (online)"));
         w.Do("Alice", "click", "Remove");
         w.Wait(0.2);

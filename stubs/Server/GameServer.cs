@@ -30,20 +30,17 @@ public static class GameServer
     private static readonly object Gate = new object();
     private static readonly List<ServerPlayer> Players = new List<ServerPlayer>();
     private static readonly Dictionary<long, List<RoutedCall>> Queues = new Dictionary<long, List<RoutedCall>>();
-    // A platform id is tied to the account, here the player's name, so it survives a reconnect.
-    private static readonly Dictionary<string, string> Accounts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     private static long _nextPeer;
 
     static GameServer() { Reset(); }
 
-    // Forgets every player, account and queued call, as for a new world.
+    // Forgets every player and queued call, as for a new world.
     public static void Reset()
     {
         lock (Gate)
         {
             Players.Clear();
             Queues.Clear();
-            Accounts.Clear();
             _nextPeer = 1000;
         }
     }
@@ -53,17 +50,20 @@ public static class GameServer
     {
         lock (Gate)
         {
-            string id;
-            if (!Accounts.TryGetValue(name, out id))
-            {
-                id = "Steam_" + (76561198000000001L + Accounts.Count);
-                Accounts[name] = id;
-            }
-            ServerPlayer p = new ServerPlayer { Name = name, Peer = ++_nextPeer, PlatformId = id };
+            ServerPlayer p = new ServerPlayer { Name = name, Peer = ++_nextPeer, PlatformId = PlatformId(name) };
             Players.Add(p);
             Queues[p.Peer] = new List<RoutedCall>();
             return p.Copy();
         }
+    }
+
+    // A platform id is tied to the account, here the player's name (in any case), so it is the
+    // same in every run and join order: a 32-bit FNV-1a hash of the name as the account number.
+    public static string PlatformId(string name)
+    {
+        uint hash = 2166136261;
+        foreach (char c in name.ToUpperInvariant()) hash = (hash ^ c) * 16777619;
+        return "Steam_" + (76561197960265728L + hash);
     }
 
     public static void Disconnect(long peer)
