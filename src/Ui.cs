@@ -16,6 +16,7 @@ namespace Warband
         private static Rect _panelRect = new Rect(0f, 0f, 560f, 0f);
         private static float _panelHeight;
         private static string _rename = "";
+        private static string _renameOf;
         private static Font _font;
         private static GUIStyle _prompt;
         private static GUIStyle _small;
@@ -105,7 +106,8 @@ namespace Warband
         private static void SetPanel(bool open)
         {
             _panel = open;
-            // The rename field starts from the guild's current name each time the panel opens.
+            // The rename field starts from the guild's current name each time the panel opens,
+            // and again whenever the guild or its name changes (GuildPart).
             if (open) _rename = Guild.Current != null ? Guild.Current.Name : "";
             GUIUtility.keyboardControl = 0;
         }
@@ -243,6 +245,7 @@ namespace Warband
             if (g.CanRename(Guild.MyId))
             {
                 GUILayout.BeginHorizontal();
+                if (_renameOf != g.Id + "\n" + g.Name) { _renameOf = g.Id + "\n" + g.Name; _rename = g.Name; }
                 _rename = GUILayout.TextField(_rename, GUILayout.Width(220f));
                 if (GUILayout.Button("Rename")) Party.Rename(_rename);
                 GUILayout.EndHorizontal();

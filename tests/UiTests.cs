@@ -156,6 +156,7 @@ public class UiTests
         ClickInRow(w, "Alice", "Bob - Member", "Make leader");
         w.Wait(0.5);
         Assert.Contains("message: You lead the guild now", w.Lines("Bob"));
+        Assert.NotNull(Find(w, "Bob", "TextField", "Iron Wolves Two"));
         // Alice is an officer now, and an officer may still remove a member.
         ClickInRow(w, "Alice", "Carol - Member", "Kick");
         w.Wait(0.5);
