@@ -16,12 +16,7 @@ public class LoadTests
         {
             string own = Path.Combine(world.ConfigFolder("Alice"), "Warband");
             Directory.CreateDirectory(own);
-            File.WriteAllLines(Path.Combine(own, "guild.txt"), new[]
-            {
-                "guild\tg1\tIron Wolves\t1",
-                "m\t" + GameServer.PlatformId("Alice") + "\tAlice\t2\t0\t1\t" + GameServer.PlatformId("Alice") + "\t1",
-                "m\t" + GameServer.PlatformId("Bob") + "\tBob\t0\t0\t2\t" + GameServer.PlatformId("Alice") + "\t2",
-            });
+            File.WriteAllText(Path.Combine(own, "guild.txt"), UiTests.GuildFile("Alice", "Bob"));
             // A friend known by name only gets their platform id once they are seen online.
             File.WriteAllLines(Path.Combine(own, "friends.txt"), new[] { "# friends", "Bob" });
 

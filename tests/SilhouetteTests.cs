@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Host;
-using Server;
 using Xunit;
 
 namespace Warband.Tests;
@@ -16,12 +15,7 @@ public class SilhouetteTests
         File.WriteAllText(Path.Combine(folder, "dalvolin.Warband.cfg"), "[4 - Silhouette]\n" + settings + "\n");
         if (!guild) return;
         Directory.CreateDirectory(Path.Combine(folder, "Warband"));
-        File.WriteAllLines(Path.Combine(folder, "Warband", "guild.txt"), new[]
-        {
-            "guild\tg1\tIron Wolves\t1",
-            "m\t" + GameServer.PlatformId("Alice") + "\tAlice\t2\t0\t1\t" + GameServer.PlatformId("Alice") + "\t1",
-            "m\t" + GameServer.PlatformId("Bob") + "\tBob\t0\t0\t2\t" + GameServer.PlatformId("Alice") + "\t2",
-        });
+        File.WriteAllText(Path.Combine(folder, "Warband", "guild.txt"), UiTests.GuildFile("Alice", "Bob"));
     }
 
     private static string[] Render(World world, string name) => world.Do(name, "render").Split('\n');

@@ -11,13 +11,20 @@ namespace Warband.Tests;
 // The guild panel, the keys, the invite prompt and the ally HUD, driven as a player would.
 public class UiTests
 {
+    // The guild file of Iron Wolves with these players, led by the first.
+    internal static string GuildFile(params string[] names)
+    {
+        string file = "guild\tg1\tIron Wolves\t1\n";
+        for (int i = 0; i < names.Length; i++)
+            file += "m\t" + GameServer.PlatformId(names[i]) + "\t" + names[i] + "\t" + (i == 0 ? 2 : 0) + "\t0\t1\t" + GameServer.PlatformId(names[0]) + "\t" + (i + 1) + "\n";
+        return file;
+    }
+
     // A world whose players all hold the same guild file, led by the first; they join in order.
     internal static World InGuild(params string[] names)
     {
         World w = new World();
-        string file = "guild\tg1\tIron Wolves\t1\n";
-        for (int i = 0; i < names.Length; i++)
-            file += "m\t" + GameServer.PlatformId(names[i]) + "\t" + names[i] + "\t" + (i == 0 ? 2 : 0) + "\t0\t1\t" + GameServer.PlatformId(names[0]) + "\t" + (i + 1) + "\n";
+        string file = GuildFile(names);
         foreach (string n in names)
         {
             Directory.CreateDirectory(Path.Combine(w.ConfigFolder(n), "Warband"));
