@@ -188,6 +188,15 @@ namespace Warband
             {
                 return ApplyResult.Ignored;           // not a member of what they're claiming to be a member of
             }
+            // A row is only taken when its editor may make that change by our roster, so a member can't make themselves
+            // leader or remove others.
+            foreach (GuildEntry e in incoming.Snapshot())
+            {
+                if (!MayChange(e))
+                {
+                    incoming.Entries.Remove(e.UserId);
+                }
+            }
             bool changed = Merge(incoming);
 
             GuildEntry me = Find(myId);
@@ -276,6 +285,22 @@ namespace Warband
         internal bool CanRename(string actor)
         {
             return IsActive(actor) && RoleOf(actor) == GuildRole.Leader;   // officers don't rename the guild
+        }
+
+        // Whether the row's editor may change our row to it: a player leaves by themselves or is removed by who may remove
+        // them, is invited by who may invite (as a Member, unless by the leader), and only the leader changes a role.
+        private bool MayChange(GuildEntry e)
+        {
+            GuildEntry ours = Find(e.UserId);
+            if (ours == null || ours.Removed)
+            {
+                return e.Removed || (CanInvite(e.Editor) && (e.Role == GuildRole.Member || RoleOf(e.Editor) == GuildRole.Leader));
+            }
+            if (e.Removed)
+            {
+                return e.Editor == e.UserId || CanRemove(e.Editor, e.UserId);
+            }
+            return e.Role == ours.Role || RoleOf(e.Editor) == GuildRole.Leader;
         }
 
         // A change records who made it, with the version one higher. Entries are merged entry by entry, last write wins.

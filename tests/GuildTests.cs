@@ -259,6 +259,13 @@ public class GuildTests
         Assert.Equal(ApplyResult.Unchanged, x.Apply(ahead, "c", "a"));
         ahead.Remove("a", "c");
         Assert.Equal(ApplyResult.SelfRemoved, x.Apply(ahead, "a", "c"));
+
+        GuildData z = Four(), mine = z.Clone();                   // a member's copy where they lead and removed c
+        mine.Find("b").Role = GuildRole.Leader; mine.Find("b").Ver = 2; mine.Find("b").Editor = "b";
+        mine.Find("c").Removed = true; mine.Find("c").Ver = 2; mine.Find("c").Editor = "b";
+        Assert.Equal(ApplyResult.Unchanged, z.Apply(mine, "b", "a"));
+        Assert.Equal(GuildRole.Member, z.RoleOf("b"));
+        Assert.Equal(4, z.ActiveCount);
     }
 
     [Fact]
