@@ -19,13 +19,13 @@ namespace Warband
 
         /// <summary>
         /// The skin for the given font. It is built again once the game's GUI exists if
-        /// it was built before without the game's sprite.
+        /// it was built before the game's GUI was there.
         /// </summary>
         internal static GUISkin Get(Font font)
         {
             if (_skin != null)
             {
-                // kept unless it was made without the game's sprite and the game's GUI is there now
+                // kept unless it was made before the game's GUI was there and the game's GUI is there now
                 if (_fromGame || InventoryGui.instance == null)
                 {
                     return _skin;
@@ -37,12 +37,12 @@ namespace Warband
             Vector4 border = new Vector4(8f, 8f, 8f, 8f);
             Button book = InventoryGui.instance != null ? InventoryGui.instance.m_takeAllButton : null;
             Image image = book != null ? book.GetComponent<Image>() : null;
+            // Built once with the game's GUI there, whether or not the sprite copies, so a failed copy isn't redone every call.
+            _fromGame = InventoryGui.instance != null;
             if (image != null && image.sprite != null)
             {
                 sprite = ToTexture(image.sprite);
                 border = image.sprite.border;
-                // A failed copy leaves this false, so the next call builds the skin again.
-                _fromGame = sprite != null;
                 Plugin.Debug($"[panel] button look from {image.sprite.name} ({sprite != null})");
             }
 

@@ -245,4 +245,15 @@ public class UiRulesTests
         Assert.Equal(3f, at.x);
         Assert.Equal(-1f, Ui.Distance(m));
     }
+
+    // Once the game's GUI is there the skin is built once, even when the take-all button has no
+    // image to copy its look from.
+    [Fact]
+    public void TheSkinIsBuiltOnceTheGamesGuiIsThere()
+    {
+        InventoryGui.instance = new UnityEngine.GameObject("Inventory").AddComponent<InventoryGui>();
+        InventoryGui.instance.m_takeAllButton = new UnityEngine.GameObject("TakeAll").AddComponent<UnityEngine.UI.Button>();
+        try { Assert.Same(Skin.Get(null), Skin.Get(null)); }
+        finally { InventoryGui.instance = null; }
+    }
 }
