@@ -151,6 +151,8 @@ internal static class MapFind
         _target = m.Peer;
         _targetName = m.Name;
         _start = Time.unscaledTime;
+        // A new find ends the last one's marker, so the new name isn't drawn where the last flight landed.
+        _arrived = -100;
         Plugin.Debug("[map] finding " + m.Name + " at " + to.ToString("0") + " (" + dist.ToString("0") + " m from the view), zoom " + _fromZoom.ToString("0.000") + " > " + _outZoom.ToString("0.000") + " > " + _inZoom.ToString("0.000"));
     }
 

@@ -169,7 +169,7 @@ namespace Warband
         internal static Online FindOnlineByFriend(Friend f)
         {
             foreach (Online o in OnlinePlayers)
-                if ((f.Id.Length > 0 && o.UserId == f.Id) || string.Equals(o.Name, f.Name, StringComparison.OrdinalIgnoreCase))
+                if (f.Id.Length > 0 && o.UserId.Length > 0 ? o.UserId == f.Id : string.Equals(o.Name, f.Name, StringComparison.OrdinalIgnoreCase))
                     return o;
             return null;
         }
@@ -1036,8 +1036,14 @@ namespace Warband
             m.Eitr = pkg.ReadSingle();
             m.MaxEitr = pkg.ReadSingle();
             m.Weapon = pkg.ReadString();
-            m.HasPos = pkg.ReadBool();
-            m.Pos = pkg.ReadVector3();
+            // A packet with no position (a load screen) keeps the last seen one.
+            bool hasPos = pkg.ReadBool();
+            Vector3 pos = pkg.ReadVector3();
+            if (hasPos)
+            {
+                m.HasPos = true;
+                m.Pos = pos;
+            }
 
             int n = pkg.ReadInt();
             // Buffs are replaced, not merged, so a buff that ended on the sender's side disappears

@@ -88,7 +88,7 @@ namespace Warband
         internal static Online FindOnlineByFriend(Friend f)
         {
             foreach (var o in OnlinePlayers)
-                if (f.Id.Length > 0 && o.UserId == f.Id) return o;
+                if (f.Id.Length > 0 && o.UserId.Length > 0) { if (o.UserId == f.Id) return o; }
                 else if (string.Equals(o.Name, f.Name, StringComparison.OrdinalIgnoreCase)) return o;
             return null;
         }
@@ -581,6 +581,8 @@ namespace Warband
             long oldLeader = Leader;
             Members.Clear();
             Members.AddRange(newMembers);
+            // Whoever we invited who is now listed joined through the leader, so that invite is settled.
+            foreach (Member n in newMembers) SentInvites.Remove(n.Peer);
             Leader = newLeader;
             _joiningLeader = 0;
             Member l = Get(newLeader);
