@@ -1,23 +1,55 @@
+using System;
+using System.IO;
+
 namespace Warband
 {
-    // One member of the guild.
-    internal class GuildEntry
+    internal static class GuildFile
     {
-        public string    UserId = "";   // the platform id
-        public string    Name   = "";
-        public GuildRole Role;
-        public bool      Removed;        // left or was removed
-        public int       Ver;
-        public int       Seq;
-
-        // Who made the last change.
-        public string    Editor = "";
-
-        public GuildEntry Clone()
+        // The lines are written whole to a temporary file, which is then copied over the save and removed.
+        internal static void Save(string path, GuildData g)
         {
-            // Every field is a string, enum, bool or int, so the shallow copy shares nothing
-            // mutable with the original.
-            return (GuildEntry)MemberwiseClone();
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string tmp = path + ".tmp";
+            File.WriteAllLines(tmp, g.ToLines());
+            File.Copy(tmp, path, true);
+            File.Delete(tmp);
+        }
+
+        // null when there's no file, it can't be read, or it doesn't parse.
+        internal static GuildData Load(string path)
+        {
+            try
+            {
+                if (!File.Exists(path))
+                {
+                    return null;
+                }
+                GuildData g = GuildData.FromLines(File.ReadAllLines(path));
+                // A damaged save is copied aside, since the data may be worth keeping.
+                if (g == null)
+                {
+                    File.Copy(path, path + ".bak", true);
+                }
+                return g;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        internal static void Delete(string path)
+        {
+            try
+            {
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }
