@@ -36,7 +36,7 @@ namespace Warband
             public float At;
         }
 
-        private class Hand
+        private class Handshake
         {
             public int Tries;
             public float NextAt;
@@ -68,14 +68,14 @@ namespace Warband
 
         /// <summary>Handshakes are repeated until they are acknowledged, so a dropped packet
         /// can't leave two players thinking they are not in a guild.</summary>
-        private const float HandRetry = 5f;
-        private const int HandTries = 6;
+        private const float HandshakeRetry = 5f;
+        private const int HandshakeTries = 6;
 
         internal static readonly List<Member> Members = new List<Member>();
         internal static readonly List<GuildEntry> OfflineMembers = new List<GuildEntry>();
         internal static readonly List<Online> OnlinePlayers = new List<Online>();
         private static readonly Dictionary<long, Sent> SentInvites = new Dictionary<long, Sent>();
-        private static readonly Dictionary<long, Hand> Hands = new Dictionary<long, Hand>();
+        private static readonly Dictionary<long, Handshake> PeerHandshakes = new Dictionary<long, Handshake>();
 
         private static Invite _pending;
         private static long _joiningFrom;
@@ -245,7 +245,7 @@ namespace Warband
             _pending = null;
             _joiningFrom = 0;
             SentInvites.Clear();
-            Hands.Clear();
+            PeerHandshakes.Clear();
             OnlinePlayers.Clear();
             // A guild with other members is kept: it is still a guild when there is
             // nobody online.
@@ -265,9 +265,8 @@ namespace Warband
             long myself = Me;
             string me = MyName();
 
-            foreach (ZNet.PlayerInfo raw in ZNet.instance.GetPlayerList())
+            foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
             {
-                ZNet.PlayerInfo info = raw;
                 long peer = info.m_characterID.UserID;
                 string uid = info.m_userInfo.m_id.ToString() ?? "";
 
@@ -347,9 +346,9 @@ namespace Warband
             // Drop handshakes that belong to a player who is gone.
             List<long> gone = new List<long>();
             // An entry is kept while its peer is still in the player list or in Members.
-            foreach (long p in Hands.Keys)
+            foreach (long p in PeerHandshakes.Keys)
                 if (FindOnline(p) == null && Get(p) == null) gone.Add(p);
-            foreach (long p in gone) Hands.Remove(p);
+            foreach (long p in gone) PeerHandshakes.Remove(p);
 
             GuildData g = Guild.Current;
             if (g == null || Guild.MyId.Length == 0 || g.Find(Guild.MyId) == null) return;
@@ -360,20 +359,20 @@ namespace Warband
                 // check. So removed players are still messaged here.
                 if (o.Peer == 0 || g.Find(o.UserId) == null) continue;
 
-                Hand h;
-                if (!Hands.TryGetValue(o.Peer, out h))
+                Handshake h;
+                if (!PeerHandshakes.TryGetValue(o.Peer, out h))
                 {
-                    h = new Hand();
-                    Hands[o.Peer] = h;
+                    h = new Handshake();
+                    PeerHandshakes[o.Peer] = h;
                 }
 
-                // Each online guildmate gets at most HandTries (6) messages, HandRetry (5) seconds
-                // apart, about 30 seconds in all. The count starts over only when its entry is
-                // dropped or Hands is cleared.
-                if (h.Done || h.Tries >= HandTries || now < h.NextAt) continue;
+                // Each online guildmate gets at most HandshakeTries (6) messages, HandshakeRetry (5)
+                // seconds apart, about 30 seconds in all. The count starts over only when its entry
+                // is dropped or PeerHandshakes is cleared.
+                if (h.Done || h.Tries >= HandshakeTries || now < h.NextAt) continue;
 
                 h.Tries++;
-                h.NextAt = now + HandRetry;
+                h.NextAt = now + HandshakeRetry;
                 // Not a reply: the other side must answer with its own guild state, since
                 // that is our only way of finding out theirs.
                 SendGuild(o.Peer, false);
@@ -456,11 +455,11 @@ namespace Warband
                 if (entry.UserId == myId || GetByUser(entry.UserId) != null) continue;
 
                 Online online = FindOnlineByUser(entry.UserId);
-                Hand h;
+                Handshake h;
                 // Someone is added only when the handshake with their current peer id is Done,
-                // which OnGuild sets. Hands is keyed by peer id, so a reconnect needs a fresh
-                // handshake.
-                if (online != null && Hands.TryGetValue(online.Peer, out h) && h.Done)
+                // which OnGuild sets. PeerHandshakes is keyed by peer id, so a reconnect needs a
+                // fresh handshake.
+                if (online != null && PeerHandshakes.TryGetValue(online.Peer, out h) && h.Done)
                 {
                     Member m = new Member();
                     m.Peer = online.Peer;
@@ -603,7 +602,7 @@ namespace Warband
 
             Members.Clear();
             OfflineMembers.Clear();
-            Hands.Clear();
+            PeerHandshakes.Clear();
             Plugin.Message("You left the guild");
         }
 
@@ -777,7 +776,7 @@ namespace Warband
                 if (mine.Apply(incoming, o.UserId, Guild.MyId) != ApplyResult.Ignored)
                 {
                     Guild.Clear();
-                    Hands.Clear();
+                    PeerHandshakes.Clear();
                 }
                 return;
             }
@@ -814,7 +813,7 @@ namespace Warband
                 Guild.Clear();
                 Members.Clear();
                 OfflineMembers.Clear();
-                Hands.Clear();
+                PeerHandshakes.Clear();
                 return;
             }
 
@@ -825,11 +824,11 @@ namespace Warband
                 if (Guild.Current == null) return; // The merge removed me.
             }
 
-            Hand h;
-            if (!Hands.TryGetValue(sender, out h))
+            Handshake h;
+            if (!PeerHandshakes.TryGetValue(sender, out h))
             {
-                h = new Hand();
-                Hands[sender] = h;
+                h = new Handshake();
+                PeerHandshakes[sender] = h;
             }
             // Any guild message that gets this far marks the handshake with this peer done, and
             // that is what lets SyncMembers list them.
