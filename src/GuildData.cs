@@ -532,7 +532,7 @@ namespace Warband
                     }
                     CultureInfo inv = CultureInfo.InvariantCulture;
                     int role;
-                    if (!int.TryParse(f[3], NumberStyles.Integer, inv, out role) || role < 0 || role > 2)
+                    if (!int.TryParse(f[3], NumberStyles.Integer, inv, out role) || role < 0 || role > (int)GuildRole.Leader)
                     {
                         return null;
                     }
@@ -598,7 +598,7 @@ namespace Warband
                     || string.IsNullOrEmpty(one.UserId)
                     || one.Ver < 1
                     || one.Seq < 1
-                    || (int)one.Role < 0 || (int)one.Role > 2)
+                    || (int)one.Role < 0 || one.Role > GuildRole.Leader)
                 {
                     return null;
                 }
