@@ -60,11 +60,9 @@ namespace Warband
         // off the camera's heading. Markers of members no longer shown are removed.
         internal static void LateUpdate()
         {
-            object compass;
             // The strip is looked up only when the feature is enabled and the player is in a
             // party. Otherwise every marker is removed below.
-            var strip = Plugin.CompassEnabled.Value && Party.InParty ? Strip(out compass) : null;
-            compass = null; // only needed by Strip
+            var strip = Plugin.CompassEnabled.Value && Party.InParty ? Strip(out _) : null;
             if (strip == null || Player.m_localPlayer == null || GameCamera.instance == null)
             {
                 // Markers are destroyed, not just hidden, so they are rebuilt when the strip is
@@ -92,7 +90,7 @@ namespace Warband
                 Marker mk;
                 // A marker is rebuilt if it is missing, its object was destroyed, or it sits under
                 // a different strip, for example after the strip was recreated.
-                if (!Markers.TryGetValue(m.Peer, out mk) || mk.Go == null || mk.Go.transform.parent != (Transform)strip)
+                if (!Markers.TryGetValue(m.Peer, out mk) || mk.Go == null || mk.Go.transform.parent != strip)
                 {
                     if (mk != null && mk.Go != null) UnityEngine.Object.Destroy(mk.Go);
                     mk = Create(strip, m.Name);
@@ -160,10 +158,10 @@ namespace Warband
             mk.Icon.sprite = Looks.CircleSprite;
             mk.Icon.preserveAspect = true;
             mk.Icon.raycastTarget = false;
-            var bgRt = box.GetComponent<RectTransform>();
-            bgRt.anchorMin = Vector2.zero;
-            bgRt.anchorMax = Vector2.one;
-            bgRt.offsetMin = bgRt.offsetMax = Vector2.zero;
+            var iconRt = box.GetComponent<RectTransform>();
+            iconRt.anchorMin = Vector2.zero;
+            iconRt.anchorMax = Vector2.one;
+            iconRt.offsetMin = iconRt.offsetMax = Vector2.zero;
             var initialGo = new GameObject("Initial", typeof(RectTransform));
             initialGo.transform.SetParent(mk.Go.transform, false);
             mk.Text = initialGo.AddComponent<TextMeshProUGUI>();

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
@@ -17,7 +16,7 @@ namespace Warband
             public Vector2 OffsetMax;
         }
 
-        static UnityEngine.Texture2D _circle;
+        static Texture2D _circle;
         static Sprite _circleSprite;
 
         static List<Layer> _layers;       // the inventory image and its full-size children, or null until found
@@ -194,16 +193,16 @@ namespace Warband
             Vector4 b = s.border;           // left, bottom, right, top — in bitmap pixels
             float tw = tex.width;
             float th = tex.height;
-            float l = b.x * borderScale;
-            float bo = b.y * borderScale;
-            float ri = b.z * borderScale;
-            float to = b.w * borderScale;
-            // math: the corners and edges fit even where the box is thinner than they are
-            float fitX = Mathf.Min(1f, r.width / Mathf.Max(1f, l + ri));
-            float fitY = Mathf.Min(1f, r.height / Mathf.Max(1f, to + bo));
-            l *= fitX; ri *= fitX; to *= fitY; bo *= fitY;
-            float[] sx = { r.xMin, r.xMin + l, r.xMax - ri, r.xMax };
-            float[] sy = { r.yMin, r.yMin + to, r.yMax - bo, r.yMax };
+            float left = b.x * borderScale;
+            float bottom = b.y * borderScale;
+            float right = b.z * borderScale;
+            float top = b.w * borderScale;
+            // the corners and edges fit even where the box is thinner than they are
+            float fitX = Mathf.Min(1f, r.width / Mathf.Max(1f, left + right));
+            float fitY = Mathf.Min(1f, r.height / Mathf.Max(1f, top + bottom));
+            left *= fitX; right *= fitX; top *= fitY; bottom *= fitY;
+            float[] sx = { r.xMin, r.xMin + left, r.xMax - right, r.xMax };
+            float[] sy = { r.yMin, r.yMin + top, r.yMax - bottom, r.yMax };
             float[] tx = { u.xMin, u.xMin + b.x, u.xMax - b.z, u.xMax };
             float[] ty = { u.yMax, u.yMax - b.w, u.yMin + b.y, u.yMin };
             Color keep = GUI.color;

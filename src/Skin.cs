@@ -35,8 +35,8 @@ namespace Warband
             // the game's own take-all button sprite and its 9-slice border, copied out
             Texture2D sprite = null;
             Vector4 border = new Vector4(8f, 8f, 8f, 8f);
-            Button book = InventoryGui.instance != null ? InventoryGui.instance.m_takeAllButton : null;
-            Image image = book != null ? book.GetComponent<Image>() : null;
+            Button takeAll = InventoryGui.instance != null ? InventoryGui.instance.m_takeAllButton : null;
+            Image image = takeAll != null ? takeAll.GetComponent<Image>() : null;
             // Built once with the game's GUI there, whether or not the sprite copies, so a failed copy isn't redone every call.
             _fromGame = InventoryGui.instance != null;
             if (image != null && image.sprite != null)
