@@ -154,7 +154,7 @@ namespace Warband
             var rt = (RectTransform)_bar.transform;
             // Placed beside the window rather than inside it. The window itself is used only when
             // it has no parent.
-            var parent = chat.m_chatWindow.parent != null ? chat.m_chatWindow.parent : (Transform)chat.m_chatWindow;
+            var parent = chat.m_chatWindow.parent != null ? chat.m_chatWindow.parent : chat.m_chatWindow;
             rt.SetParent(parent, false);
             // Copying the scale keeps the tabs the same size as the window.
             rt.localScale = chat.m_chatWindow.localScale;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Warband
@@ -117,8 +116,7 @@ namespace Warband
             if (!InventoryGui.IsVisible()) _picking = null;
             else
             {
-                KeyboardShortcut send = Plugin.SendKey.Value;
-                if (send.IsDown())
+                if (Plugin.SendKey.Value.IsDown())
                 {
                     ItemDrop.ItemData item = Hovered();
                     if (item == null) Plugin.Message("Hover an item in your bag to send it");
@@ -131,9 +129,8 @@ namespace Warband
             // screen.
             if (_offer != null && !Party.HasPendingInvite && !Ui.PanelOpen)
             {
-                KeyboardShortcut acc = Plugin.AcceptKey.Value, dec = Plugin.DeclineKey.Value;
-                if (acc.IsDown()) TakeOffer();
-                else if (dec.IsDown())
+                if (Plugin.AcceptKey.Value.IsDown()) TakeOffer();
+                else if (Plugin.DeclineKey.Value.IsDown())
                 {
                     Answer(_offer, Decline, WhyDeclined);
                     Plugin.Message("You declined the " + _offer.Label);

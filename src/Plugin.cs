@@ -1,10 +1,8 @@
-using System;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using GUI = UnityEngine.GUI;
 
 namespace Warband
 {

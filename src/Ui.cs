@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 
 namespace Warband
@@ -97,9 +96,8 @@ namespace Warband
 
             if (Party.HasPendingInvite)
             {
-                KeyboardShortcut acc = Plugin.AcceptKey.Value, dec = Plugin.DeclineKey.Value;
-                if (acc.IsDown()) Party.Accept();
-                else if (dec.IsDown()) Party.Decline();
+                if (Plugin.AcceptKey.Value.IsDown()) Party.Accept();
+                else if (Plugin.DeclineKey.Value.IsDown()) Party.Decline();
             }
         }
 
@@ -338,7 +336,7 @@ namespace Warband
 
             Matrix4x4 keep = GUI.matrix;
             GUI.matrix = Matrix4x4.TRS(new Vector3(pos.x, pos.y, 0f), Quaternion.identity, new Vector3(scale, scale, 1f));
-            Background(new Rect(0f, 0f, Width, h), scale);
+            Background(new Rect(0f, 0f, Width, h));
             if (_edit)
             {
                 Box(new Rect(0f, 0f, Width, TitleH), new Color(Skin.Orange.r, Skin.Orange.g, Skin.Orange.b, 0.35f));
@@ -354,7 +352,7 @@ namespace Warband
             GUI.matrix = keep;
         }
 
-        private static void Background(Rect r, float scale)
+        private static void Background(Rect r)
         {
             float opacity = Plugin.HudBackgroundOpacity.Value;
             if (opacity <= 0f) return;
